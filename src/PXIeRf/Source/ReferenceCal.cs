@@ -1,0 +1,34 @@
+#region using
+using System;
+using System.Reflection;
+using Agilent.PXIeRf.Common.CalFileSystem;
+using Agilent.PXIeRf.Cal;
+using Agilent.PXIeRf.Common.Common;
+using Keysight.ModularInstruments.Core.Utility;
+#endregion
+
+namespace Agilent.PXIeRf.Source
+{
+    #region CalIDs
+    [Obfuscation(Exclude = true)]
+    internal enum CalIDs_Reference
+    {
+        /// <summary>
+        /// No explicit values are given, so these start at 0 in declaration order; reordering
+        /// changes the numbers.
+        /// </summary>
+        OcxoCal,
+        TankTrimCal,
+        PllGainCal
+    }
+    #endregion
+
+    #region PllGain
+    [Serializable]
+    internal struct PllGain
+    {
+        internal int narrowBandPllGain;
+        internal int wideBandPllGain;
+    }
+    #endregion
+}
