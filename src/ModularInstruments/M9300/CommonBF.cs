@@ -1,8 +1,6 @@
 namespace Agilent.ModularInstruments.M9300
 {
-    using Keysight.ModularInstruments.Core.Device;
     using Keysight.ModularInstruments.Core.Register;
-    using Keysight.ModularInstruments.Core.RemoteDriver;
     using Keysight.ModularInstruments.Utility;
     using System.Reflection;
 
@@ -35,7 +33,8 @@ namespace Agilent.ModularInstruments.M9300
         _100MhzOut5Lvl = 0x1a,
         OcxoLvl = 0x1b,
         GND28 = 0x1c,
-        Temp = 0x1d
+        Temp = 0x1d,
+        ktmp = 0x1e
     }
 
     public enum ReferenceErrorBits

@@ -4,7 +4,6 @@ using Keysight.ModularInstruments.Core.Module;
 using Keysight.ModularInstruments.Core.Register;
 using Keysight.ModularInstruments.Core.Utility;
 using Keysight.ModularInstruments.Core.Breckenridge.Utility;
-using Keysight.ModularInstruments.Core.Breckenridge.RegisterUpdaters;
 using RegisterSetType = Agilent.ModularInstruments.M9300.Registers;
 
 namespace Agilent.ModularInstruments.M9300

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 
@@ -23,7 +24,6 @@ using Keysight.ModularInstruments.Core.Secure;
 using Keysight.ModularInstruments.Core.Settings;
 using Keysight.ModularInstruments.Core.Utility;
 using Keysight.ModularInstruments.Core.Utility.Log;
-using Keysight.ModularInstruments.InternalTest;
 using Keysight.ModularInstruments.M9xxxSupport;
 using Keysight.ModularInstruments.Trigger;
 using Agilent.PXIeRf.Common;
@@ -381,6 +381,8 @@ namespace Agilent.ModularInstruments.M9300
          {
          }
 
+         mUnlockManagerThread.Exit();
+         mHwStatePollingThread.Exit();
          base.Close();
       }
 
@@ -446,9 +448,29 @@ namespace Agilent.ModularInstruments.M9300
          tests.Add(new InternalTest.Test(this, ErrorLog));
          TestManager = tests;
 
+         ABus = new ReferenceABus(this, Reg.PluginControl.Field(PluginCntrlBF.ABusSel), Reg.PluginControl);
+         CoreEvents = new ReferenceEvents(this, Reg.Error, Reg.ErrorMask);
+         OutputPorts = Enumerable.Range(0, 5).Select(i => new ClockOutputPort((_100MhzOutput)(1 << i), "100MHzOut" + (i + 1), 100e6, Is100MhzOutputEnabled, Enable100MhzOutput)).ToArray();
+         // Front-panel triggers Trig1-Trig4, then the PXI triggers PXI-Trig0-PXI-Trig7.
+         CoreTrigger[] triggers = Enumerable.Range(0, 12).Select(i => i < 4 ?
+            new CoreTrigger("Trig" + (i + 1), "FrontPanelTrigger", (LogicalTrigger)i) :
+            new CoreTrigger("PXI-Trig" + (i - 4), "PxiTrigger", (LogicalTrigger)i)).ToArray();
+         InputTriggers = triggers;
+         OutputTriggers = triggers;
+         if (IsSimulated)
+         {
+            Session.Simulation = new ReferenceHardwareSimulation(Session, ModelNumber);
+         }
+         HardwareEvent += HardwareEventHandler;
+
          // Construction is marked unfinished here; Initialize checks this flag to decide whether
          // to run the power-on test.
          base.IsFinishedConstruction = false;
+
+         mUnlockManagerThread = new ThreadWrapper(UnlockManager);
+         mHwStatePollingThread = new ThreadWrapper(HwStatePoll);
+         mUnlockManagerThread.Start();
+         mHwStatePollingThread.Start();
       }
       #endregion
 
@@ -740,6 +762,10 @@ namespace Agilent.ModularInstruments.M9300
 
          // Must call FinishConstruction for all fpga registers to be correctly loaded.
          FinishConstruction();
+         if (Cal == null)
+         {
+            Cal = new ReferenceCal(this, IsSimulated);
+         }
 
          // The lock attempt may fail here; a full initialization then clears the lock outright and
          // takes it. The read-only branch continues without it, yet the finally block still
@@ -1003,8 +1029,7 @@ namespace Agilent.ModularInstruments.M9300
 
       public override ModuleErrors ValidateModule( ModuleErrors throwExceptionOn )
       {
-         // Validation is against the M9484A module identity.
-         return base.ValidateModule( ModuleNameDeviceID.M9484A, throwExceptionOn );
+         return base.ValidateModule( ModuleNameDeviceID.M9300A, throwExceptionOn );
       }
 
       /// <summary>

@@ -18,7 +18,6 @@ using Keysight.ModularInstruments.Core.DspLib;
 using Keysight.ModularInstruments.Core.Breckenridge.ABus;
 using Keysight.ModularInstruments.Core.Flash;
 
-using Keysight.ModularInstruments.M9xxxSupport.RegisterSupport;
 
 using Agilent.ModularInstruments.PXIeRf.Cal;
 using Agilent.ModularInstruments.M9300;
@@ -461,7 +460,7 @@ namespace Agilent.PXIeRf.Source
         internal OcxoCal()
         {
             base.Name = "OcxoCal";
-            base.ID = (int)CalIDs_Reference.Ocxo;
+            base.ID = (int)CalIDs_Reference.OcxoCal;
             base.Version = 0;
             base.DataSource = CalDataSources.NotSet;
             base.TimeStamp = DateTime.Now;

@@ -2,8 +2,6 @@
 using System;
 using System.Reflection;
 using Agilent.PXIeRf.Common.CalFileSystem;
-using Agilent.PXIeRf.Cal;
-using Agilent.PXIeRf.Common.Common;
 using Keysight.ModularInstruments.Core.Utility;
 #endregion
 

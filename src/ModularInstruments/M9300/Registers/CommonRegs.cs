@@ -1,6 +1,5 @@
 namespace Agilent.ModularInstruments.M9300.Registers
 {
-    using Keysight.ModularInstruments.Core.Device;
     using Keysight.ModularInstruments.Core.Register;
     using Keysight.ModularInstruments.Utility;
     using System.Reflection;
@@ -38,7 +37,8 @@ namespace Agilent.ModularInstruments.M9300.Registers
         CascadeEvent = 14,
         RefCntComplete = 15,
         ExtRefDrop = 0x10,
-        VcxoUnlocked = 0x11
+        VcxoUnlocked = 0x11,
+        Arm = 0x12
     }
 
 	    [Obfuscation(Exclude=true)]
@@ -65,7 +65,10 @@ namespace Agilent.ModularInstruments.M9300.Registers
         ModuleLock = 14,
         TransactionID = 15,
         Heartbeat = 0x10,
-        PllStatus = 0x11
+        PllStatus = 0x11,
+        RfFlashCon = 0x12,
+        RfFlashData = 0x13,
+        RfFlashErase = 0x14
     }
 
 	    [Obfuscation(Exclude=true)]
@@ -82,7 +85,16 @@ namespace Agilent.ModularInstruments.M9300.Registers
         ThermalShutdown = 5,
         VcxoUnlocked = 6,
         ExtRefPresent = 7,
-        RefCntBusy = 8
+        RefCntBusy = 8,
+        Up5vAFault = 9,
+        Down6vBFault = 10,
+        Up6vCFault = 11,
+        Down6V01Fault = 12,
+        Down6v02Fault = 13,
+        Up93_9VFault = 14,
+        Down5vAFault = 15,
+        Int8V4Fault = 16,
+        Int8V6Fault = 17
     }
 
 	    [Obfuscation(Exclude=true)]
@@ -188,7 +200,9 @@ namespace Agilent.ModularInstruments.M9300.Registers
     public enum PluginStatusBF
     {
         VcxoError = 0,
-        IntTbError = 1
+        IntTbError = 1,
+        RefAmpFault = 2,
+        VcxoUnlocked = 3
     }
 
 	    [Obfuscation(Exclude=true)]
@@ -210,6 +224,33 @@ namespace Agilent.ModularInstruments.M9300.Registers
         /// Set to assert the SYNC output
         /// </summary>
         SyncOutAssert = 5,
-        En10MhzBpDrive = 6
+        En10MhzBpDrive = 6,
+        ABusCaptureMid = 7,
+        ABusCaptureArm = 8,
+        FlashPage = 9
+    }
+
+	    [Obfuscation(Exclude=true)]
+    public enum PluginAbusControlBF
+    {
+        NA = 0
+    }
+
+	    [Obfuscation(Exclude=true)]
+    public enum DAC16BF
+    {
+        Dac = 0
+    }
+
+	    [Obfuscation(Exclude=true)]
+    public enum DAC12BF
+    {
+        Dac = 0
+    }
+
+	    [Obfuscation(Exclude=true)]
+    public enum DAC8BF
+    {
+        Dac = 0
     }
 }

@@ -17,7 +17,7 @@ namespace Agilent.ModularInstruments.M9300.Registers
         /// </summary>
         private readonly BitFieldDef[] mExtraBitFields = new BitFieldDef[]
         {
-            new BitFieldDef(typeof(PluginCarrierEventBF), (int)PluginCarrierEventBF.AbusComplete, 3),
+            new BitFieldDef(typeof(PluginCarrierEventBF), (int)PluginCarrierEventBF.ABusComplete, 3),
             new BitFieldDef(typeof(PluginCarrierEventBF), (int)PluginCarrierEventBF.SlugFlashComplete, 4),
             new BitFieldDef(typeof(PluginCarrierEventBF), (int)PluginCarrierEventBF.FlashComplete, 5),
             new BitFieldDef(typeof(PluginCarrierEventBF), (int)PluginCarrierEventBF.RefCntComplete, 30),
@@ -72,13 +72,13 @@ namespace Agilent.ModularInstruments.M9300.Registers
         private static readonly RegDef[] mRegisterDefinitions = new RegDef[]
         {
             //// RegIndex 0, Address 1544, "Pllrefcntr"
-            new RegDef((int)PluginReg64.PllRefCntr, 1544, typeof(All64BF)),
+            new RegDef((int)PluginReg64.SlugPllRefPeriod, 1544, typeof(All64BF)),
         };
 
         private static readonly BitFieldDef[] mBitFieldDefinitions = new BitFieldDef[]
         {
             //// RegIndex 0, Address 1544, "Pllrefcntr"
-            new BitFieldDef((int)PluginReg64.PllRefCntr, (int)All64BF.All64, 0, 63),
+            new BitFieldDef((int)PluginReg64.SlugPllRefPeriod, (int)All64BF.All64, 0, 63),
         };
 
 
@@ -104,7 +104,7 @@ namespace Agilent.ModularInstruments.M9300.Registers
         {
             base.InitializeRegisterAccessors();
 
-            this.PllRefPeriod = Registers[(int)PluginReg64.PllRefCntr];
+            this.PllRefPeriod = Registers[(int)PluginReg64.SlugPllRefPeriod];
         }
     }
 
@@ -117,54 +117,54 @@ namespace Agilent.ModularInstruments.M9300.Registers
         private readonly RegDef[] mExtraRegisterDefinitions = new RegDef[]
         {
             //// RegIndex 10, Address 512, "Lo6v"
-            new RegDef((int)PluginCarrierReg.Lo6v, 512, typeof(DAC16BF)),
+            new RegDef((int)PluginCarrierReg.RefAdj, 512, typeof(DAC16BF)),
 
             //// RegIndex 11, Address 516, "Pll10mvco"
-            new RegDef((int)PluginCarrierReg.Pll10mvco, 516, typeof(DAC12BF)),
+            new RegDef((int)PluginCarrierReg.ManualTune, 516, typeof(DAC12BF)),
 
             //// RegIndex 12, Address 520, "Pll10mvar"
-            new RegDef((int)PluginCarrierReg.Pll10mvar, 520, typeof(DAC8BF)),
+            new RegDef((int)PluginCarrierReg.PllGain, 520, typeof(DAC8BF)),
 
             //// RegIndex 13, Address 524, "Pllocxovar"
-            new RegDef((int)PluginCarrierReg.Pllocxovar, 524, typeof(DAC8BF)),
+            new RegDef((int)PluginCarrierReg.TankTrim, 524, typeof(DAC8BF)),
 
             //// RegIndex 14, Address 1040, "MzoAccum"
-            new RegDef((int)PluginCarrierReg.MzoAccum, 1040, null, RegType.Write),
+            new RegDef((int)PluginCarrierReg.ModuleLock, 1040, null, RegType.Write),
 
             //// RegIndex 15, Address 768, "adyn"
-            new RegDef((int)PluginCarrierReg.Adyn, 768, null, RegType.Write),
+            new RegDef((int)PluginCarrierReg.TransactionID, 768, null, RegType.Write),
 
             //// RegIndex 16, Address 772, "bdyn"
-            new RegDef((int)PluginCarrierReg.Bdyn, 772, null, RegType.Write),
+            new RegDef((int)PluginCarrierReg.Heartbeat, 772, null, RegType.Write),
 
             //// RegIndex 17, Address 776, "cdyn"
-            new RegDef((int)PluginCarrierReg.Cdyn, 776, null, RegType.Write),
+            new RegDef((int)PluginCarrierReg.PllStatus, 776, null, RegType.Write),
 
             //// RegIndex 7, Address 1004, "PllCntrl"
-            new RegDef((int)PluginCarrierReg.PllCntrl, 1004, null, RegType.Write),
+            new RegDef((int)PluginCarrierReg.IsInitialized, 1004, null, RegType.Write),
 
             //// RegIndex 6, Address 1000, "LoopWrite"
-            new RegDef((int)PluginCarrierReg.LoopWrite, 1000, null, RegType.Write),
+            new RegDef((int)PluginCarrierReg.ResourceLock, 1000, null, RegType.Write),
         };
 
         private readonly BitFieldDef[] mExtraBitFieldDefinitions = new BitFieldDef[]
         {
             //// RegIndex 11, Address 516, "Pll10mvco"
-            new BitFieldDef((int)PluginCarrierReg.Pll10mvco, (int)DAC12BF.Dac, 0, 11),
+            new BitFieldDef((int)PluginCarrierReg.ManualTune, (int)DAC12BF.Dac, 0, 11),
 
             //// RegIndex 10, Address 512, "Lo6v"
-            new BitFieldDef((int)PluginCarrierReg.Lo6v, (int)DAC16BF.Dac, 0, 15),
+            new BitFieldDef((int)PluginCarrierReg.RefAdj, (int)DAC16BF.Dac, 0, 15),
 
             //// RegIndex 12, Address 520, "Pll10mvar"
-            new BitFieldDef((int)PluginCarrierReg.Pll10mvar, (int)DAC8BF.Dac, 0, 7),
+            new BitFieldDef((int)PluginCarrierReg.PllGain, (int)DAC8BF.Dac, 0, 7),
 
             //// RegIndex 13, Address 524, "Pllocxovar"
-            new BitFieldDef((int)PluginCarrierReg.Pllocxovar, (int)DAC8BF.Dac, 0, 7),
+            new BitFieldDef((int)PluginCarrierReg.TankTrim, (int)DAC8BF.Dac, 0, 7),
 
             //// RegIndex 0, Address 4, "SlugCarrierControl"
-            new BitFieldDef((int)SlugCarrierReg.SlugCarrierControl, (int)SlugCarrierControlBF.ABusCaptureMid, 0),
-            new BitFieldDef((int)SlugCarrierReg.SlugCarrierControl, (int)SlugCarrierControlBF.ABusCaptureArm, 4),
-            new BitFieldDef((int)SlugCarrierReg.SlugCarrierControl, (int)SlugCarrierControlBF.FlashPage, 10),
+            new BitFieldDef((int)PluginCarrierReg.Control, (int)SlugCarrierControlBF.ABusCaptureMid, 0),
+            new BitFieldDef((int)PluginCarrierReg.Control, (int)SlugCarrierControlBF.ABusCaptureArm, 4),
+            new BitFieldDef((int)PluginCarrierReg.Control, (int)SlugCarrierControlBF.FlashPage, 10),
         };
 
 
@@ -209,58 +209,58 @@ namespace Agilent.ModularInstruments.M9300.Registers
         private readonly RegDef[] mExtraRegisters = new RegDef[]
         {
             //// RegIndex 17, Address 1556, "AbusInt"
-            new RegDef((int)PluginReg.AbusInt, 1556, null, RegType.NotExposed),
+            new RegDef((int)PluginReg.SlugTimeBump, 1556, null, RegType.NotExposed),
 
             //// RegIndex 18, Address 1560, "AbusAxb"
-            new RegDef((int)PluginReg.AbusAxb, 1560, null, RegType.NotExposed),
+            new RegDef((int)PluginReg.SlugExtRefCount, 1560, null, RegType.NotExposed),
 
             //// RegIndex 19, Address 1564, "AbusControl"
-            new RegDef((int)PluginReg.AbusControl, 1564, null),
+            new RegDef((int)PluginReg.SlugCountInterval, 1564, null),
 
             //// RegIndex 12, Address 1568, "Status"
-            new RegDef((int)PluginReg.Status, 1568, typeof(PluginStatusBF), RegType.ReadOnly),
+            new RegDef((int)PluginReg.SlugStatus, 1568, typeof(PluginStatusBF), RegType.ReadOnly),
 
             //// RegIndex 20, Address 1572, "StatusErrMask"
-            new RegDef((int)PluginReg.StatusErrMask, 1572, typeof(PluginStatusBF), RegType.Mask),
+            new RegDef((int)PluginReg.SlugError, 1572, typeof(PluginStatusBF), RegType.Mask),
 
             //// RegIndex 14, Address 1612, "Cntrl"
-            new RegDef((int)PluginReg.Cntrl, 1612, typeof(PluginCntrlBF)),
+            new RegDef((int)PluginReg.SlugCntrl, 1612, typeof(PluginCntrlBF)),
         };
 
         /// <summary>
-        /// Field ranges use inclusive bit positions, for example HiTempRst covers bits 24 to 28,
-        /// which is 5 bits.
+        /// Field ranges use inclusive bit positions, for example RefDiv covers bits 16 to 20, which
+        /// is 5 bits.
         /// </summary>
         private readonly BitFieldDef[] mExtraBitFields = new BitFieldDef[]
         {
             //// RegIndex 14, Address 1612, "Cntrl"
-            new BitFieldDef((int)PluginReg.Cntrl, (int)PluginCntrlBF.Power, 31),
-            new BitFieldDef((int)PluginReg.Cntrl, (int)PluginCntrlBF.VcoAuto, 30),
-            new BitFieldDef((int)PluginReg.Cntrl, (int)PluginCntrlBF.ExtRef, 29),
-            new BitFieldDef((int)PluginReg.Cntrl, (int)PluginCntrlBF.HiTempRst, 24, 28),
-            new BitFieldDef((int)PluginReg.Cntrl, (int)PluginCntrlBF.Position, 23),
-            new BitFieldDef((int)PluginReg.Cntrl, (int)PluginCntrlBF.Onboard, 22),
-            new BitFieldDef((int)PluginReg.Cntrl, (int)PluginCntrlBF.Cp, 21),
-            new BitFieldDef((int)PluginReg.Cntrl, (int)PluginCntrlBF.Td, 20),
-            new BitFieldDef((int)PluginReg.Cntrl, (int)PluginCntrlBF.Tcs, 19),
-            new BitFieldDef((int)PluginReg.Cntrl, (int)PluginCntrlBF.VcoOff, 19, 23),
-            new BitFieldDef((int)PluginReg.Cntrl, (int)PluginCntrlBF.InfluenceOn, 18),
-            new BitFieldDef((int)PluginReg.Cntrl, (int)PluginCntrlBF.FscOn, 17),
-            new BitFieldDef((int)PluginReg.Cntrl, (int)PluginCntrlBF.Output2, 17, 18),
-            new BitFieldDef((int)PluginReg.Cntrl, (int)PluginCntrlBF.VcoBand, 12, 16),
-            new BitFieldDef((int)PluginReg.Cntrl, (int)PluginCntrlBF.SubDivide, 8, 11),
-            new BitFieldDef((int)PluginReg.Cntrl, (int)PluginCntrlBF.Power8v, 4, 7),
-            new BitFieldDef((int)PluginReg.Cntrl, (int)PluginCntrlBF.Pll100Div, 3),
-            new BitFieldDef((int)PluginReg.Cntrl, (int)PluginCntrlBF.OscSource, 2),
-            new BitFieldDef((int)PluginReg.Cntrl, (int)PluginCntrlBF.Loop, 1),
-            new BitFieldDef((int)PluginReg.Cntrl, (int)PluginCntrlBF.Cntrl0, 0),
+            new BitFieldDef((int)PluginReg.SlugCntrl, (int)PluginCntrlBF.FreqDetOff, 0),
+            new BitFieldDef((int)PluginReg.SlugCntrl, (int)PluginCntrlBF.En10MhzToBP, 1),
+            new BitFieldDef((int)PluginReg.SlugCntrl, (int)PluginCntrlBF.En10MhzToFP, 2),
+            new BitFieldDef((int)PluginReg.SlugCntrl, (int)PluginCntrlBF.ABusSel, 3, 7),
+            new BitFieldDef((int)PluginReg.SlugCntrl, (int)PluginCntrlBF.En100MhzOutAll, 8, 12),
+            new BitFieldDef((int)PluginReg.SlugCntrl, (int)PluginCntrlBF.En100MhzOut1, 8),
+            new BitFieldDef((int)PluginReg.SlugCntrl, (int)PluginCntrlBF.En100MhzOut2, 9),
+            new BitFieldDef((int)PluginReg.SlugCntrl, (int)PluginCntrlBF.En100MhzOut3, 10),
+            new BitFieldDef((int)PluginReg.SlugCntrl, (int)PluginCntrlBF.En100MhzOut4, 11),
+            new BitFieldDef((int)PluginReg.SlugCntrl, (int)PluginCntrlBF.En100MhzOut5, 12),
+            new BitFieldDef((int)PluginReg.SlugCntrl, (int)PluginCntrlBF.LedRed, 13),
+            new BitFieldDef((int)PluginReg.SlugCntrl, (int)PluginCntrlBF.LedGreen, 14),
+            new BitFieldDef((int)PluginReg.SlugCntrl, (int)PluginCntrlBF.LedStatus, 15),
+            new BitFieldDef((int)PluginReg.SlugCntrl, (int)PluginCntrlBF.RefDiv, 16, 20),
+            new BitFieldDef((int)PluginReg.SlugCntrl, (int)PluginCntrlBF.PllMode, 21, 24),
+            new BitFieldDef((int)PluginReg.SlugCntrl, (int)PluginCntrlBF.RefSelect, 25, 27),
+            new BitFieldDef((int)PluginReg.SlugCntrl, (int)PluginCntrlBF.PllEnable, 28),
+            new BitFieldDef((int)PluginReg.SlugCntrl, (int)PluginCntrlBF.OcxoOutOff, 29),
+            new BitFieldDef((int)PluginReg.SlugCntrl, (int)PluginCntrlBF.RefTuneFilt, 30),
+            new BitFieldDef((int)PluginReg.SlugCntrl, (int)PluginCntrlBF.OcxoEnable, 31),
 
             //// RegIndex 16
             new BitFieldDef(16, (int)PluginAbusControlBF.NA, 31),
 
             //// RegIndex 20, Address 1572, "StatusErrMask"
-            new BitFieldDef((int)PluginReg.StatusErrMask, (int)PluginStatusBF.RefAmpFault, 0),
-            new BitFieldDef((int)PluginReg.StatusErrMask, (int)PluginStatusBF.VcxoUnlocked, 1),
+            new BitFieldDef((int)PluginReg.SlugError, (int)PluginStatusBF.RefAmpFault, 0),
+            new BitFieldDef((int)PluginReg.SlugError, (int)PluginStatusBF.VcxoUnlocked, 1),
         };
 
 
