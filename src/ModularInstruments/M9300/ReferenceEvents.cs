@@ -34,13 +34,14 @@ namespace Agilent.ModularInstruments.M9300
             Trig1 = 0x20000000,
         }
 
-        /// <summary>
-        /// The error register arguments are not used; only the module's common registers reach the
-        /// base class.
-        /// </summary>
+        private readonly IRegister mErrorReg;
+        private readonly IRegister mStatusReg;
+
         internal ReferenceEvents(ICoreModule module, IRegister ErrorReg, IRegister ErrorMaskReg)
             : base(module.CommonReg)
         {
+            mErrorReg = ErrorReg;
+            mStatusReg = ((ReferenceReg)module.CommonReg).Status;
         }
 
         /// <summary>
@@ -94,8 +95,7 @@ namespace Agilent.ModularInstruments.M9300
         /// </param>
         public bool EventStatus(ReferenceStatusBits mask)
         {
-            // Always returns false, whatever the mask.
-            return false;
+            return (mStatusReg.Read() & (int)mask) != 0;
         }
 
         /// <summary>
@@ -108,8 +108,7 @@ namespace Agilent.ModularInstruments.M9300
         /// </param>
         public bool EventStatus(ReferenceErrorBits mask)
         {
-            // Always returns false, whatever the mask.
-            return false;
+            return (mErrorReg.Read() & (int)mask) != 0;
         }
 
         internal ICoreWaitObject RegisterWaitForEvent(EventBitsInternal eventBits)

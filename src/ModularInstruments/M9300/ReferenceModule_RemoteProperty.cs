@@ -182,11 +182,7 @@ namespace Agilent.ModularInstruments.M9300
 
       // Defaults based on initialization values.
       private TriggerRoute mTrigRoute = TriggerRoute.InReferenceOut;
-      /// <summary>
-      /// This default "Trig 1" contains a space, while ResetRoute uses "Trig1". Trigger names are
-      /// matched ignoring case only, so the two strings differ.
-      /// </summary>
-      private string mTrigRouteSource = "Trig 1";
+      private string mTrigRouteSource = "Trig1";
       private string mTrigRouteDest = "PXI-Trig0";
 
       private ICoreTrigger mRoutedSourceTrig;
