@@ -14,8 +14,6 @@ namespace Keysight.ModularInstruments.Core.Board
 
     public class BoardInfo
     {
-        public string Model { get; set; }
-        public string Revision { get; set; }
         public string FpgaVersion { get; set; }
         public string SerialNumber { get; set; }
         public string FlashID { get; set; }
@@ -33,10 +31,9 @@ namespace Keysight.ModularInstruments.Core.Board
     {
         public AbstractBoard(ICoreModule module, CoreBoardIndex index, string descriptor, BoardVersionFormats format)
         {
-            string[] parts = descriptor.Split('_');
             string serial = module.Session.SerialNumbers[(int)index];
             // The stand-in's flash is identified by its board's serial number.
-            BoardInfo = new BoardInfo { Model = parts[0], Revision = parts[1], FpgaVersion = parts[2], SerialNumber = serial, FlashID = serial };
+            BoardInfo = new BoardInfo { FpgaVersion = descriptor.Split('_')[2], SerialNumber = serial, FlashID = serial };
             FileSystem = new FlashFileSystem(module, (int)index);
         }
 

@@ -116,14 +116,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Utility
     /// <summary>Simulated analog readings a module attaches to its session.</summary>
     public abstract class HardwareSimulation
     {
-        protected HardwareSimulation(MockSession session, string modelNumber)
-        {
-            Session = session;
-            ModelNumber = modelNumber;
-        }
-
-        public MockSession Session { get; }
-        public string ModelNumber { get; }
+        protected HardwareSimulation(MockSession session, string modelNumber) { }
 
         public int PluginABusNominal(int node) { return GetPluginABusNominal(node); }
 

@@ -391,7 +391,6 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Registers
         /// <summary>Carrier register 0, the carrier control with the front-panel LED.</summary>
         public Reg32 CarrierControl { get { return (Reg32)RegArrayCarrier[0]; } }
         public Reg32 EventStatus { get { return GetRegCommon(eCommonReg.EventStatusB); } }
-        public Reg32 EventEnable { get { return GetRegCommon(eCommonReg.EventStatusEnableB); } }
 
         protected void CreateBuffers()
         {

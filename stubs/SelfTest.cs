@@ -13,16 +13,10 @@ namespace Keysight.ModularInstruments.M9xxxSupport.InternalTests
         {
             Name = name;
             Result = result;
-            ErrorCode = errorCode;
-            Message = message;
-            Warning = warning;
         }
 
         public string Name { get; }
         public double Result { get; }
-        public int ErrorCode { get; }
-        public string Message { get; }
-        public bool Warning { get; }
     }
 
     /// <summary>Runs ValidateInputParameters, TestModule and TestCalibrationData, keeping the records.</summary>
@@ -33,11 +27,9 @@ namespace Keysight.ModularInstruments.M9xxxSupport.InternalTests
         protected CommonRfModuleTest(IInstrument instrument, string name, IErrorLog errorLog)
         {
             TestScope = instrument;
-            Name = name;
             ErrorLog = errorLog;
         }
 
-        public string Name { get; }
         public IInstrument TestScope { get; }
         protected IErrorLog ErrorLog { get; }
         public IReadOnlyList<TestRecord> Results { get { return mTestResults; } }

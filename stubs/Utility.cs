@@ -205,20 +205,12 @@ namespace Keysight.ModularInstruments.Core.Secure
         {
             Copy1 = copy1;
             Copy2 = copy2;
-            FlashId = flashId;
-            Writer = writer;
-            ModelNumber = modelNumber;
             LicenseProxy = licenseProxy;
-            Enabled = enabled;
         }
 
         public byte[] Copy1 { get; }
         public byte[] Copy2 { get; }
-        public string FlashId { get; }
-        public NonvolatileWrite Writer { get; }
-        public string ModelNumber { get; }
         public ILicenseProxy LicenseProxy { get; }
-        public bool Enabled { get; }
     }
 }
 
@@ -226,20 +218,18 @@ namespace Keysight.ModularInstruments.Core.Recording
 {
     public interface IRecordingDriver { }
 
-    /// <summary>Keeps what a slave recording driver is handed.</summary>
+    /// <summary>Keeps the sessions and register drivers a slave recording driver is handed.</summary>
     public class SlaveRecordingDriver : IRecordingDriver
     {
-        public ICoreModule Module { get; set; }
         public ISession[] Sessions { get; set; }
         public IRegDriver[] RegDrivers { get; set; }
-        public IRecordingDriver Master { get; set; }
     }
 
     public static class ControlStreamSupport
     {
         public static IRecordingDriver CreateSlaveDriver(ICoreModule module, ISession[] sessions, IRegDriver[] regDrivers, IRecordingDriver master)
         {
-            return new SlaveRecordingDriver { Module = module, Sessions = sessions, RegDrivers = regDrivers, Master = master };
+            return new SlaveRecordingDriver { Sessions = sessions, RegDrivers = regDrivers };
         }
     }
 }

@@ -104,6 +104,7 @@ namespace ReferenceDriver.Tests
             Assert.Equal(AlignDoneStatusEnum.Success, manager.Done.Status);
             Assert.Equal(100, manager.Progress.Last());
             Assert.Contains(manager.Status, s => s.StartsWith("Finished. Calibrated Tank Trim register setting is 130"));
+            Assert.Contains(BaseCal.AlignMgr.Results, r => r.Length == 1 && r[0] is int peak && peak == tankTrimPeak);
             Assert.InRange(module.Cal.OcxoCal.Query(), refAdjCentre - 50, refAdjCentre + 50);
             Assert.Equal(tankTrimPeak, module.Cal.TankTrimCal.Query());
             Assert.InRange(module.Cal.PllGainCal.Query().narrowBandPllGain, 127, 129);
