@@ -33,20 +33,14 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.ABus
             mPending = 0;
         }
 
-        public void ApplyRegValuesToHw(bool force)
-        {
-            foreach (IRegister reg in AbusRegisters)
-                reg.Apply(force);
-            mRegsDirty = false;
-        }
+        /// <summary>The ABus registers stand in the module's register sets, which the module applies.</summary>
+        public void ApplyRegValuesToHw(bool force) { mRegsDirty = false; }
 
         public void Reset()
         {
             mPending = 0;
             mRegsDirty = false;
         }
-
-        protected abstract IRegister[] AbusRegisters { get; }
 
         public abstract double[] ReadABusNode(string node, ushort adcSamplePeriod, ushort averages, ushort samples, out double min, out double max, out string units);
     }
@@ -56,17 +50,13 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.ABus
     {
         private readonly ICoreModule mModule;
         private readonly IBitField mSelect;
-        private readonly IRegister[] mRegisters;
         protected NodeInfo[] mNodeInfoArraySlug;
 
         protected ABusSlugOnComCarrierT(ICoreModule module, IBitField selectField, IRegister selectReg)
         {
             mModule = module;
             mSelect = selectField;
-            mRegisters = new[] { selectReg, module.CommonReg.ABusCntrl, module.CommonReg.ABusSmplPer };
         }
-
-        protected override IRegister[] AbusRegisters { get { return mRegisters; } }
 
         protected static void CreateAndInitializeNodeInfoArray(Type nodes, out NodeInfo[] nodeInfo)
         {
