@@ -9,7 +9,6 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.ABus
 {
     public class NodeInfo
     {
-        public string Name { get; set; }
         public float Scaling { get; set; } = 1;
         public Func<double, double> Convert { get; set; }
         public string Units { get; set; } = "V";
@@ -62,7 +61,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.ABus
         {
             nodeInfo = new NodeInfo[Enum.GetValues(nodes).Cast<int>().Max() + 1];
             for (int i = 0; i < nodeInfo.Length; i++)
-                nodeInfo[i] = new NodeInfo { Name = Enum.GetName(nodes, i) };
+                nodeInfo[i] = new NodeInfo();
         }
 
         /// <summary>The stand-in captures as it reads.</summary>
@@ -87,11 +86,12 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.ABus
         /// <summary>Reads the selected node samples times; the device averages each reading.</summary>
         protected virtual double[] ReadABusNode(ushort adcSamplePeriod, ushort averages, ushort samples, out double min, out double max, out string units)
         {
-            NodeInfo info = mNodeInfoArraySlug[mSelect.Value];
+            int node = mSelect.Value;
+            NodeInfo info = mNodeInfoArraySlug[node];
             double[] readings = new double[samples];
             for (int i = 0; i < samples; i++)
             {
-                double volts = mModule.Session.ReadABusCounts(mSelect.Value) * 10 / 32768 * info.Scaling;
+                double volts = mModule.Session.ReadABusCounts(node) * 10 / 32768 * info.Scaling;
                 readings[i] = info.Convert != null ? info.Convert(volts) : volts;
             }
             min = readings.Min();
