@@ -9,6 +9,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.ABus
 {
     public class NodeInfo
     {
+        /// <summary>The node's divider: a reading is the ADC's volts over it.</summary>
         public float Scaling { get; set; } = 1;
         public Func<double, double> Convert { get; set; }
         public string Units { get; set; } = "V";
@@ -40,6 +41,8 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.ABus
             mPending = 0;
             mRegsDirty = false;
         }
+
+        public abstract bool HasNode(string node);
 
         public abstract double[] ReadABusNode(string node, ushort adcSamplePeriod, ushort averages, ushort samples, out double min, out double max, out string units);
     }
@@ -73,6 +76,8 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.ABus
             return ReadABusNode(adcSamplePeriod, averages, samples, out min, out max, out units);
         }
 
+        public override bool HasNode(string node) { return Enum.TryParse<T>(node, out _); }
+
         public override double[] ReadABusNode(string node, ushort adcSamplePeriod, ushort averages, ushort samples, out double min, out double max, out string units)
         {
             return ReadABusNode(Enum.Parse<T>(node), adcSamplePeriod, averages, samples, out min, out max, out units);
@@ -91,7 +96,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.ABus
             double[] readings = new double[samples];
             for (int i = 0; i < samples; i++)
             {
-                double volts = mModule.Session.ReadABusCounts(node) * 10 / 32768 * info.Scaling;
+                double volts = mModule.Session.ReadABusCounts(node) * 10 / 32768 / info.Scaling;
                 readings[i] = info.Convert != null ? info.Convert(volts) : volts;
             }
             min = readings.Min();

@@ -162,6 +162,9 @@ namespace Agilent.ModularInstruments.PXIeRf.Cal
                 }
                 catch (FileNotFoundException)
                 {
+                    // A model that has no file and no source of its own runs on its default data.
+                    if (mModels[i].DataSource == CalDataSources.NotSet)
+                        mModels[i].DataSource = CalDataSources.Default;
                     continue;
                 }
                 MethodInfo deserialize = mModels[i].GetType().GetMethod("Deserialize", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);

@@ -73,7 +73,7 @@ namespace Keysight.ModularInstruments.Common.IO
             this[address] = hook != null ? hook(value) : value;
         }
 
-        /// <summary>Sets an ABus node's reading in volts, as a function of the device.</summary>
+        /// <summary>Sets the volts an ABus node gives the ADC, as a function of the device.</summary>
         public void SetABus(int node, Func<MockSession, double> volts)
         {
             lock (mABus) { mABus[node] = volts; }

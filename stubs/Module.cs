@@ -325,6 +325,8 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Module
             return mABus.ReadABusNode(node, (ushort)adcSamplePeriod, (ushort)averages, (ushort)samples, out _, out _, out _);
         }
 
+        public bool HasABusNode(string node) { return mABus.HasNode(node); }
+
         /// <summary>No debug trigger property is set on the stand-in.</summary>
         protected void SoftwareTriggerIfPropertySet(DebugTrigger trigger) { }
 

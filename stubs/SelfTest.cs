@@ -1,6 +1,9 @@
 // Stand-in for the instrument framework's self-test: a module's tests, run in order, and the test
 // records they keep for the host.
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using Keysight.ModularInstruments.Core.Breckenridge.Module;
 using Keysight.ModularInstruments.Core.Module;
 using Keysight.ModularInstruments.Core.Utility;
 using Keysight.ModularInstruments.M9xxxSupport.InternalTests;
@@ -13,10 +16,21 @@ namespace Keysight.ModularInstruments.M9xxxSupport.InternalTests
         {
             Name = name;
             Result = result;
+            Message = message;
+        }
+
+        /// <summary>A measured record, passed when the result lies inside the limits.</summary>
+        public TestRecord(string name, double result, double low, double high, string message)
+            : this(name, result, 0, message, false)
+        {
+            Passed = result >= low && result <= high;
         }
 
         public string Name { get; }
         public double Result { get; }
+        public string Message { get; }
+        /// <summary>Whether a measured record lies inside its limits; null for a record without limits.</summary>
+        public bool? Passed { get; }
     }
 
     /// <summary>Runs ValidateInputParameters, TestModule and TestCalibrationData, keeping the records.</summary>
@@ -43,7 +57,26 @@ namespace Keysight.ModularInstruments.M9xxxSupport.InternalTests
         }
 
         protected virtual void ValidateInputParameters(object[] resources, object args) { }
-        protected virtual void TestModule() { }
+        /// <summary>Measures each row of the module's ABus test table (node,units,?,min,max[,fatal,message])
+        /// whose node the module's ABus has; the stand-in device has no carrier ABus.</summary>
+        protected virtual void TestModule()
+        {
+            var module = (CommonModule)TestScope;
+            using (var table = new StreamReader(module.AbusTestConfiguration))
+            {
+                string line;
+                while ((line = table.ReadLine()) != null)
+                {
+                    string[] row = line.Split(',', 7);
+                    if (row.Length < 5 || !module.HasABusNode(row[0]))
+                        continue;
+                    double reading = module.MeasureABus(row[0], 0, 1, 0, 1)[0];
+                    mTestResults.Add(new TestRecord(row[0], reading, double.Parse(row[3], CultureInfo.InvariantCulture),
+                        double.Parse(row[4], CultureInfo.InvariantCulture), row.Length > 6 ? row[6] : null));
+                }
+            }
+        }
+
         protected virtual void TestCalibrationData() { }
 
         protected void AddTestRecord(string name, double result, int errorCode, string message, bool warning)

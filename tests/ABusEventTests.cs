@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Agilent.ModularInstruments.M9300;
 using Keysight.ModularInstruments.Common.IO;
 using Keysight.ModularInstruments.Core.Utility;
@@ -11,9 +12,13 @@ namespace ReferenceDriver.Tests
     public class ABusEventTests
     {
         [Fact]
-        public void ABus_ReadsTheSimulatedNominalValues_ScaledToTheNodesUnits()
+        public void ABus_ReadsTheSimulatedNominalValues_ScaledToTheNodesUnits_AndPassesTheSelfTestTable()
         {
             var module = Open(new MockSession(), "Simulate=true");
+            module.Initialize();
+            var records = module.TestManager.Tests[0].Results.Where(r => r.Passed != null).ToList();
+            Assert.Equal(13, records.Count);
+            Assert.All(records, r => Assert.True(r.Passed, r.Name + " read " + r.Result));
 
             double[] p6 = module.ABus.ReadABusNode(ABusNode_Reference.P6VReg, 800, 1, 3, out double min, out double max, out string units);
             Assert.All(p6, v => Assert.Equal(6.0, v, 3));
@@ -21,7 +26,8 @@ namespace ReferenceDriver.Tests
             Assert.Equal(6.0, max, 3);
             Assert.Equal("V", units);
             Assert.Equal(-5.0, module.MeasureABus("N5VReg", 800, 1, 0, 1)[0], 3);
-            Assert.Equal(3.0, module.MeasureABus("P6VRef", 800, 1, 0, 1)[0], 3);
+            Assert.Equal(6.0, module.MeasureABus("P6VRef", 800, 1, 0, 1)[0], 3);
+            Assert.Equal(-13.9, module.MeasureABus("N13_9VReg", 800, 1, 0, 1)[0], 2);
             Assert.Equal(5.0, module.MeasureABus("IntRefDet", 800, 1, 0, 1)[0], 3);
             module.ABus.ReadABusNode(ABusNode_Reference.Temp, 800, 1, 1, out _, out _, out units);
             Assert.Equal(45.0, module.MeasureABus("Temp", 800, 1, 0, 1)[0], 0);

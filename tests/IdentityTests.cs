@@ -1,7 +1,8 @@
 using System.IO;
 using System.Linq;
 using Agilent.ModularInstruments.M9300;
-using Agilent.ModularInstruments.PXIeRf.Cal;
+using Agilent.PXIeRf.Common.CalFileSystem;
+using Agilent.PXIeRf.Source;
 using Keysight.ModularInstruments;
 using Keysight.ModularInstruments.Common.IO;
 using Keysight.ModularInstruments.Core.Module;
@@ -9,6 +10,7 @@ using Keysight.ModularInstruments.Core.Recording;
 using Keysight.ModularInstruments.Core.Register;
 using Keysight.ModularInstruments.Core.Secure;
 using Keysight.ModularInstruments.Core.Utility;
+using Keysight.ModularInstruments.M9xxxSupport.InternalTests;
 using Keysight.ModularInstruments.Trigger;
 using Xunit;
 using static ReferenceDriver.Tests.Device;
@@ -19,26 +21,36 @@ namespace ReferenceDriver.Tests
     {
         private class OtherInstrument : IInstrument { }
 
-        private static double? Record(ReferenceModule module, string name)
-            => module.TestManager.Tests[0].Results.FirstOrDefault(r => r.Name == name)?.Result;
+        private static TestRecord Record(ReferenceModule module, string name)
+            => module.TestManager.Tests[0].Results.FirstOrDefault(r => r.Name == name);
 
         [Fact]
-        public void SelfTest_RunsAtTheFirstInitialize_AndRecordsWhetherTheCalibrationIsValid()
+        public void SelfTest_RunsAtTheFirstInitialize_AndRecordsTheABusTableAndWhetherTheCalibrationIsValid()
         {
             var session = Hardware();
+            session.SetABus((int)ABusNode_Reference.P6VReg, s => 0);
+            session.SetABus((int)ABusNode_Reference.N6VReg, s => -6);
             var module = Open(session, "");
             module.Initialize();
-            Assert.Equal(1, Record(module, "CalibrationData"));
+            Assert.Equal(0, Record(module, "CalibrationData").Result);
+            Assert.False(Record(module, "P6VReg").Passed);
+            Assert.True(Record(module, "N6VReg").Passed);
+            Assert.Null(Record(module, "RefVolt_5V"));
             Assert.Null(Record(module, "AnalogTrigger"));
 
-            module.Cal.PllGainCal.DataSource = CalDataSources.Default;
             session.IsSessionLocked = true;
             module.PowerOnTest();
-            Assert.Equal(0, Record(module, "CalibrationData"));
             Assert.NotNull(Record(module, "AnalogTrigger"));
 
             var test = new Agilent.ModularInstruments.M9300.InternalTest.Test(new OtherInstrument(), module.ErrorLog);
             Assert.Contains("requires an M9300A reference", Assert.Throws<InternalApplicationException>(() => test.Run(null, null)).Message);
+            module.Close();
+
+            foreach (ReferenceCalibration model in new ReferenceCalibration[] { new OcxoCal(), new TankTrimCal(), new PllGainCal() })
+                session.SetFile(0, (int)FlashBlocks.RefereceCalFirstPage + model.ID, model.Serialize());
+            module = Open(session, "");
+            module.Initialize();
+            Assert.Equal(1, Record(module, "CalibrationData").Result);
             module.Close();
 
             module = Open(session);

@@ -36,11 +36,11 @@ namespace Agilent.ModularInstruments.M9300
 
             CreateAndInitializeNodeInfoArray(typeof(ABusNode_Reference), out mNodeInfoArraySlug);
 
-            // These scaling factors are applied to raw readings of the 6 V reference nodes and
+            // These scaling factors are the dividers in front of the ADC on the 13.9 V rails and
             // ktmp; the node array has to exist first, so this must follow
             // CreateAndInitializeNodeInfoArray.
-            mNodeInfoArraySlug[(int)ABusNode_Reference.P6VRef].Scaling = 0.5f;
-            mNodeInfoArraySlug[(int)ABusNode_Reference.N6VRef].Scaling = 0.5f;
+            mNodeInfoArraySlug[(int)ABusNode_Reference.P13_9VReg].Scaling = 0.5f;
+            mNodeInfoArraySlug[(int)ABusNode_Reference.N13_9VReg].Scaling = 0.5f;
             mNodeInfoArraySlug[(int)ABusNode_Reference.ktmp].Scaling = 0.337952f;
             // Temp readings go through the conversion below and are reported in degrees C rather
             // than volts.
