@@ -11,13 +11,15 @@ namespace ReferenceDriver.Tests
     public class SharingTests
     {
         [Fact]
-        public void LockMonitor_MarksAnUnlockedVcxo_AndRelocksWhenItIsBack()
+        public void LockMonitor_MarksAnUnlockedVcxo_AndRelocksAtTheExternalFrequencyWhenItIsBack()
         {
             var session = Hardware();
             var module = Open(session);
             var events = new List<object>();
             module.HardwareEvent += (instrument, args) => { lock (events) events.Add(args.Type); };
             module.Initialize();
+            ExternalReference(session, module, 25e6);
+            module.SetExternalReference(true, 25e6);
 
             SetStatus(session, module, PluginCarrierStatusBF.VcxoUnlocked, true);
 
@@ -31,6 +33,7 @@ namespace ReferenceDriver.Tests
             SetStatus(session, module, PluginCarrierStatusBF.VcxoUnlocked, false);
 
             Assert.True(Within(8, () => module.Locked && LedGreen(module)));
+            Assert.Equal(2, module.Reg.PluginControl.Field(PluginCntrlBF.RefDiv).Read());
             module.Close();
         }
 

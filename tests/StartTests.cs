@@ -46,6 +46,7 @@ namespace ReferenceDriver.Tests
             Assert.True(second.OutOcxoEnable);
             Assert.True(second.UseExternalReference);
             Assert.Equal(25e6, second.RefFrequency, 1e-3);
+            Assert.Equal(25e6, second.ExternalReferenceFrequency, 1e-3);
             second.Close();
             first.Close();
         }

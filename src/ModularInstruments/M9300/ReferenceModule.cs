@@ -826,6 +826,7 @@ namespace Agilent.ModularInstruments.M9300
                   // 1.44115e18 is 2^57 * 10, so f = (n+1) * 1e8 * 2^57 / period. For example, a 10
                   // MHz reference with n = 0 has period 10 * 2^57 and gives 10 MHz back.
                   RefFrequency = (Reg.PluginControl.Field(13u).Value + 1) * 10.0e6 * (1.4411518807585587e18 / (ulong)Reg.RefPllRefPeriod.Value);
+                  mExtRefFreq = RefFrequency;
                }
                else
                {
@@ -1204,6 +1205,7 @@ namespace Agilent.ModularInstruments.M9300
                   frequency = Math.Abs(frequency); //Frequency should never be negative
                   mLimitsRefFrequencyHz.CheckValidity(frequency, "Reference Frequency", ErrorLog);
                   RefFrequency = frequency;
+                  mExtRefFreq = frequency;
                   // The divider keeps the divided reference at or below 10 MHz. For example, 25
                   // MHz gives refCount 2 and 8.33 MHz after division, and 10 MHz gives refCount 0.
                   refCount = (int)Math.Ceiling(frequency / 10.0e6) - 1; // Ensure count is at least 1.

@@ -1300,6 +1300,7 @@ namespace Agilent.ModularInstruments.M9300
             // This uses PllRefPeriod, while Initialize decodes RefPllRefPeriod; both apply f =
             // (n+1) * 1e8 * 2^57 / period. A zero period reads as infinity.
             RefFrequency = ((Reg.PluginControl.Field(13u).Read()) + 1) * 10.0e6 * (1.4411518807585587e18 / (ulong)Reg.PllRefPeriod.Read());
+            mExtRefFreq = RefFrequency;
          }
          else
          {
