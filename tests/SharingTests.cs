@@ -55,17 +55,20 @@ namespace ReferenceDriver.Tests
         }
 
         [Fact]
-        public void ModuleLock_RefusesTheOtherProgram_WhileOneHoldsIt()
+        public void ModuleLock_RefusesTheOtherProgram_WhileOneHoldsIt_UnlessItIsForced()
         {
             var session = Hardware();
             var a = Open(session);
             LockLatch(session, a);
             a.Initialize();
+            a.Out10MHzEnable = false;
+            a.Apply();
+            Assert.True(a.WaitForModuleResourceLock(2000, out int handle));
             var b = Open(session);
             b.Initialize();
 
-            Assert.True(a.WaitForModuleResourceLock(2000, out int handle));
             Assert.True(a.IsResourceLocked(handle));
+            Assert.False(b.Out10MHzEnable);
             Assert.Equal(handle, b.ModuleResourceLock);
             Assert.Equal(0, b.AttemptModuleResourceLock());
             Assert.False(b.IsResourceLocked(b.GetInstanceId));
@@ -73,6 +76,13 @@ namespace ReferenceDriver.Tests
             Assert.Throws<ResourceLockingException>(() => b.IncrementTransactionID(b.GetInstanceId));
             Assert.Throws<ResourceLockingException>(() => b.IncrementHeartbeat(b.GetInstanceId));
             Assert.Equal(a.Heartbeat + 1, a.IncrementHeartbeat(handle));
+
+            var forced = Open(session, "SkipPonTests=true IgnoreSharedState=true");
+            forced.Initialize();
+            Assert.Equal(0, a.ModuleResourceLock);
+            Assert.True(forced.WaitForModuleResourceLock(100, out _));
+            forced.UnlockModule();
+            forced.Close();
 
             a.UnlockModule();
             Assert.True(b.WaitForModuleResourceLock(2000, out int other));

@@ -768,8 +768,8 @@ namespace Agilent.ModularInstruments.M9300
          }
 
          // The lock attempt may fail here; a full initialization then clears the lock outright and
-         // takes it. The read-only branch continues without it, yet the finally block still
-         // unlocks in both cases.
+         // takes it. The read-only branch continues without it, and the finally block unlocks
+         // only when a handle was taken.
          int lockHandle = AttemptModuleResourceLock();
          try
          {
@@ -778,9 +778,9 @@ namespace Agilent.ModularInstruments.M9300
                if (lockHandle == 0)
                {
                   ResetModuleResourceLock();
-                  // The handle from this retry is not checked; initialization goes ahead
-                  // regardless.
-                  AttemptModuleResourceLock();
+                  // The handle from this retry is kept for the finally block; initialization goes
+                  // ahead regardless.
+                  lockHandle = AttemptModuleResourceLock();
                }
 
                // Timeout exceptions can be triggered by exceptions during the UnlockManager thread.
@@ -840,7 +840,8 @@ namespace Agilent.ModularInstruments.M9300
          }
          finally
          {
-            UnlockModule();
+            if (lockHandle != 0)
+               UnlockModule();
          }
 
          // The SkipPonTests option can suppress the test on first initialization.
