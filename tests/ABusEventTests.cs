@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Agilent.ModularInstruments.M9300;
+using Agilent.ModularInstruments.M9300.Registers;
 using Keysight.ModularInstruments.Common.IO;
 using Keysight.ModularInstruments.Core.Utility;
 using Xunit;
@@ -83,10 +84,12 @@ namespace ReferenceDriver.Tests
             Assert.True(timer.WaitForEvent(1000));
             Assert.False(user.WaitForEvent(50));
 
-            session[module.Reg.Status.Address] = (int)ReferenceStatusBits.ExtRefPresent;
+            SetStatus(session, module, PluginCarrierStatusBF.ExtRefPresent, true);
             session[module.Reg.Error.Address] = (int)ReferenceErrorBits.VcxoUnlocked;
-            Assert.True(module.Events.EventStatus(ReferenceStatusBits.ExtRefPresent));
+            Assert.True(module.ExternalReferencePresent && module.Events.EventStatus(ReferenceStatusBits.ExtRefPresent));
             Assert.False(module.Events.EventStatus(ReferenceStatusBits.SyncIn));
+            session[module.Reg.Status.Address] = 1 << (int)PluginCarrierStatusBF.ABusBusy;
+            Assert.False(module.ExternalReferencePresent || module.Events.EventStatus(ReferenceStatusBits.ExtRefPresent));
             Assert.True(module.Events.EventStatus(ReferenceErrorBits.VcxoUnlocked));
             Assert.False(module.Events.EventStatus(ReferenceErrorBits.ExtRefPresent));
             module.Close();

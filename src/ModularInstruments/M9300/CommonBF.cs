@@ -39,9 +39,6 @@ namespace Agilent.ModularInstruments.M9300
 
     public enum ReferenceErrorBits
     {
-        /// <summary>
-        /// ExtRefPresent has the same mask, 0x10, in both the error and status enums.
-        /// </summary>
         ExtRefPresent = 0x10,
         VcxoUnlocked = 0x20
     }
@@ -74,7 +71,7 @@ namespace Agilent.ModularInstruments.M9300
     public enum ReferenceStatusBits
     {
         SyncIn = 0x200,
-        ExtRefPresent = 0x10
+        ExtRefPresent = 0x80
     }
 
     public enum ReferenceStatusEventBits : long
