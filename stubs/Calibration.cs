@@ -1,6 +1,6 @@
 // Stand-in for the framework's calibration library: calibration models and their collection, the
 // stored files in the carrier's flash, the alignment manager and the host's calibration manager,
-// and the least-squares fit the alignments use.
+// and the least-squares fit the alignments use, which MathNet.Numerics does.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -14,6 +14,7 @@ using Agilent.PXIeRf.Common.CalFileSystem;
 using Keysight.ModularInstruments.Core.Breckenridge.Module;
 using Keysight.ModularInstruments.Core.Module;
 using Keysight.ModularInstruments.Core.Utility.Log;
+using MathNet.Numerics;
 
 namespace Agilent.ModularInstruments.PXIeRf.Cal
 {
@@ -236,35 +237,9 @@ namespace Keysight.ModularInstruments.Core.DspLib
         /// from index first on; points of zero weight drop out, null weights count every point.</summary>
         public static double[] PolyFit(double[] y, double x0, double dx, int n, int first, double[] weights)
         {
-            var points = Enumerable.Range(first, y.Length - first).Where(i => weights == null || weights[i] != 0).ToList();
-            // Fitting over x scaled to at most 1 keeps the normal equations well conditioned.
-            double scale = Math.Max(points.Max(i => Math.Abs(x0 + i * dx)), double.Epsilon);
-            double[,] a = new double[n, n + 1];
-            foreach (int i in points)
-            {
-                double s = (x0 + i * dx) / scale, w = weights == null ? 1 : weights[i];
-                for (int r = 0; r < n; r++)
-                {
-                    for (int c = 0; c < n; c++)
-                        a[r, c] += w * Math.Pow(s, r + c);
-                    a[r, n] += w * y[i] * Math.Pow(s, r);
-                }
-            }
-            // Gauss-Jordan elimination with partial pivoting.
-            for (int p = 0; p < n; p++)
-            {
-                int max = Enumerable.Range(p, n - p).OrderByDescending(r => Math.Abs(a[r, p])).First();
-                for (int c = 0; c <= n; c++)
-                    (a[p, c], a[max, c]) = (a[max, c], a[p, c]);
-                for (int r = 0; r < n; r++)
-                {
-                    if (r == p) continue;
-                    double f = a[r, p] / a[p, p];
-                    for (int c = p; c <= n; c++)
-                        a[r, c] -= f * a[p, c];
-                }
-            }
-            return Enumerable.Range(0, n).Select(k => a[k, n] / a[k, k] / Math.Pow(scale, k)).ToArray();
+            var points = Enumerable.Range(first, y.Length - first).ToArray();
+            return Fit.PolynomialWeighted(points.Select(i => x0 + i * dx).ToArray(), points.Select(i => y[i]).ToArray(),
+                points.Select(i => weights?[i] ?? 1).ToArray(), n - 1);
         }
     }
 }

@@ -79,7 +79,7 @@ namespace ReferenceDriver.Tests
         [Fact]
         public void Alignment_FindsTheModelsValues_AndLeavesTheRegistersAsTheyWere()
         {
-            const int refAdjCentre = 30000, tankTrimPeak = 130;
+            const int refAdjCentre = 30000, tankTrimPeak = 60;
             // The VCXO slope (Hz/V, as the alignment scales it) for which the 15 Hz loop gain is 1:1.
             const double kv = 300 / 3.9374932920934915;
             var session = Hardware();
@@ -89,7 +89,7 @@ namespace ReferenceDriver.Tests
             int tankTrim = module.Reg.TankTrim.Address, refAdj = module.Reg.RefAdj.Address, manualTune = module.Reg.ManualTune.Address;
             Func<MockSession, double> tune = s => s[manualTune] * 0.3 / 4096;
             int sample = 0;
-            session.SetABus((int)ABusNode_Reference._100MhzMuatOutputLvl, s => 1.45 - 4e-5 * Math.Pow(s[tankTrim] - tankTrimPeak, 2));
+            session.SetABus((int)ABusNode_Reference._100MhzMuatOutputLvl, s => 1.45 - 2e-4 * Math.Pow(s[tankTrim] - tankTrimPeak, 2));
             session.SetABus((int)ABusNode_Reference._100MhzMuatTuneVoltDiv3, tune);
             // The phase detector ramps at the frequency offset: the OCXO's from the centre, and the VCXO's with the tune voltage.
             session.SetABus((int)ABusNode_Reference.FPGA_to_ABus, s =>
@@ -103,7 +103,7 @@ namespace ReferenceDriver.Tests
             Assert.Null(manager.Exception);
             Assert.Equal(AlignDoneStatusEnum.Success, manager.Done.Status);
             Assert.Equal(100, manager.Progress.Last());
-            Assert.Contains(manager.Status, s => s.StartsWith("Finished. Calibrated Tank Trim register setting is 130"));
+            Assert.Contains(manager.Status, s => s.StartsWith("Finished. Calibrated Tank Trim register setting is 60"));
             Assert.Contains(BaseCal.AlignMgr.Results, r => r.Length == 1 && r[0] is int peak && peak == tankTrimPeak);
             Assert.InRange(module.Cal.OcxoCal.Query(), refAdjCentre - 50, refAdjCentre + 50);
             Assert.Equal(tankTrimPeak, module.Cal.TankTrimCal.Query());

@@ -100,10 +100,11 @@ namespace Agilent.PXIeRf.Source
            
 
             // Cleared first so repeated runs do not stack handlers; the three Align methods then
-            // run in the order added.
+            // run in the order added, which is the order of their AlignmentMethod attributes: the
+            // tank trim sets the baseline the OCXO alignment adjusts.
             BaseCal.AlignMgr.AlignmentMethod = null;
-            BaseCal.AlignMgr.AlignmentMethod += OcxoCal.Align;
             BaseCal.AlignMgr.AlignmentMethod += TankTrimCal.Align;
+            BaseCal.AlignMgr.AlignmentMethod += OcxoCal.Align;
             BaseCal.AlignMgr.AlignmentMethod += PllGainCal.Align;
 
             // initialize alignment manager
