@@ -136,9 +136,12 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Module
             lock (mPending) { return mPending.TryGetValue(type, out ulong bits) ? bits : 0; }
         }
 
+        /// <summary>A flag names a property: of the bits given, only the enum's single-bit members are kept.</summary>
         protected void SetPropertyChangePending(Enum flags)
         {
-            lock (mPending) { mPending[flags.GetType()] = Pending(flags.GetType()) | Convert.ToUInt64(flags); }
+            ulong properties = Enum.GetValues(flags.GetType()).Cast<Enum>().Select(Convert.ToUInt64)
+                .Where(b => b != 0 && (b & (b - 1)) == 0).Aggregate(0UL, (all, b) => all | b);
+            lock (mPending) { mPending[flags.GetType()] = Pending(flags.GetType()) | Convert.ToUInt64(flags) & properties; }
         }
 
         protected void ClearPropertyChangePending(Enum flags)

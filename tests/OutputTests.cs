@@ -8,7 +8,7 @@ namespace ReferenceDriver.Tests
     public class OutputTests
     {
         [Fact]
-        public void Outputs_ReachTheDeviceOnApply_AndOnlyTheChangedOnesMove()
+        public void Outputs_ReachTheDeviceOnApply_AndOnlyTheChangedOnesMove_AndPendUntilThen()
         {
             var session = Hardware();
             var module = Open(session);
@@ -17,12 +17,16 @@ namespace ReferenceDriver.Tests
             Assert.True(module.Out10MHzEnable);
             Assert.False(module.Out100MhzBpEnable);
             int before = module.Reg.PluginControl.Read();
+            module.Apply();
+            Assert.False(module.AnyPropertyChangePending);
 
             module.Enable100MhzOutput2 = false;
+            Assert.True(module.AnyPropertyChangePending);
             module.OutputPorts[3].OutputEnabled = false;
             module.Out10MHzEnable = false;
             module.OutOcxoEnable = true;
             module.Apply();
+            Assert.False(module.AnyPropertyChangePending);
 
             // Out2 and Out4 are bits 9 and 11, the 10 MHz output bit 2, the OCXO output-off bit 29.
             Assert.Equal(before & ~(1 << 9 | 1 << 11 | 1 << 2 | 1 << 29), module.Reg.PluginControl.Read());
