@@ -68,7 +68,7 @@ namespace Keysight.ModularInstruments.M9xxxSupport.InternalTests
                 while ((line = table.ReadLine()) != null)
                 {
                     string[] row = line.Split(',', 7);
-                    if (row.Length < 5 || !module.HasABusNode(row[0]))
+                    if (!module.HasABusNode(row[0]))
                         continue;
                     double reading = module.MeasureABus(row[0], 0, 1, 0, 1)[0];
                     mTestResults.Add(new TestRecord(row[0], reading, double.Parse(row[3], CultureInfo.InvariantCulture),
