@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using Agilent.ModularInstruments.M9300.Registers;
 using Keysight.ModularInstruments.Core.Utility;
 using Xunit;
@@ -31,6 +32,23 @@ namespace ReferenceDriver.Tests
             Assert.Equal(25e6, module.RefFrequency);
             Assert.True(module.Locked);
             Assert.True(LedGreen(module));
+
+            // A brief unlock on the first pass of the wide- and of the narrow-band loop: the lock is
+            // timed again from there, so the PLL settles well before the 2 s timeout.
+            int events = module.Reg.Event.Address, status = module.Reg.Status.Address;
+            var modes = new HashSet<int>();
+            bool unlock = false;
+            session.Hook(events, onWrite: v =>
+            {
+                unlock = (v >> (int)PluginCarrierEventBF.VcxoUnlocked & 1) == 1 && modes.Add(module.Reg.PluginControl.Field(PluginCntrlBF.PllMode).Value);
+                return session[events] & ~v;
+            });
+            session.Hook(status, onRead: () => unlock ? session[status] | 1L << (int)PluginCarrierStatusBF.VcxoUnlocked : session[status]);
+            var watch = Stopwatch.StartNew();
+            module.SetExternalReference(true, 25e6);
+            Assert.InRange(watch.ElapsedMilliseconds, 0, 1000);
+            Assert.Equal(new[] { 4, 8 }, modes);
+            Assert.True(module.Locked);
             module.Close();
         }
 

@@ -1281,7 +1281,7 @@ namespace Agilent.ModularInstruments.M9300
                   LostLock = (Reg.Event.Field(PluginCarrierEventBF.VcxoUnlocked).Read() == 1);
                   didBrieflyLoseLock = Reg.Status.Field(PluginCarrierStatusBF.VcxoUnlocked).Read() == 1;
                   if (LostLock || didBrieflyLoseLock || checkExtFreqMeasurements)
-                     lockTime.Reset();
+                     lockTime.Restart();
                   mLogger.LogAppend(new LoggingEvent(LogLevel.Info, string.Format("ConfigurePLL Wideband: VcxoUnlocked {0}, Locked duration {1} ms, _100MhzMuatTuneVoltDiv3 {2:f3}", didBrieflyLoseLock, lockTime.ElapsedMilliseconds, v[1])));
                } while (watch.ElapsedMilliseconds <= 2000 && shouldSkip2025Check && (checkExtFreqMeasurements || LostLock || didBrieflyLoseLock || lockTime.ElapsedMilliseconds < 50));
 
@@ -1320,7 +1320,7 @@ namespace Agilent.ModularInstruments.M9300
                   LostLock = Reg.Event.Field(17u).Read() == 1;
                   didBrieflyLoseLock = Reg.Status.Field(6u).Read() == 1;
                   if (LostLock || didBrieflyLoseLock)
-                     lockTime.Reset();
+                     lockTime.Restart();
                   mLogger.LogAppend(new LoggingEvent(LogLevel.Info, string.Format("ConfigurePLL Narrowband: VcxoUnlocked {0}, Locked duration {1} ms, _100MhzMuatTuneVoltDiv3 {2:f3}", didBrieflyLoseLock, lockTime.ElapsedMilliseconds, v[1])));
 
                   // A large delta would indicate its hunting for the right DAC level.
