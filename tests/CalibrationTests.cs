@@ -115,12 +115,21 @@ namespace ReferenceDriver.Tests
             Assert.Equal(module.Cal.PllGainCal.Query().narrowBandPllGain, module.Reg.PllGain.Read());
             Assert.Equal(control, module.Reg.PluginControl.Read());
 
+            // A failed alignment leaves the registers as they were too.
+            session.SetABus((int)ABusNode_Reference._100MhzMuatOutputLvl, s => 0.5);
+            var error = Assert.Throws<Exception>(() => module.Cal.OcxoCal.Align(BaseCal.AlignMgr, new object[] { module }, null, new AlignDoneStatusEventArgs()));
+            Assert.StartsWith("OCXO Alignment failed. MUAT level too low", error.Message);
+            Assert.Equal(module.Cal.OcxoCal.Query(), module.Reg.RefAdj.Read());
+            Assert.Equal(control, module.Reg.PluginControl.Read());
+
             SetStatus(session, module, Agilent.ModularInstruments.M9300.Registers.PluginCarrierStatusBF.ExtRefPresent, false);
             manager = new CalibrationManager(module);
             module.RunAlignment(manager, 0);
             Assert.True(manager.Completed.Wait(10000));
             Assert.Equal("Missing external reference at Reference module 'Ref In'.", manager.Exception.Message);
             Assert.Equal(AlignDoneStatusEnum.Failed, manager.Done.Status);
+            Assert.Equal(tankTrimPeak, module.Reg.TankTrim.Read());
+            Assert.Equal(control, module.Reg.PluginControl.Read());
             module.Close();
         }
     }

@@ -561,98 +561,103 @@ namespace Agilent.PXIeRf.Source
             m_refDiv = (refDiv / defaultDiv) - 1U & 0x1fU;
 
             // Saved before Setup changes it and written back at the end, whether the alignment was
-            // committed or canceled.
+            // committed, canceled or failed.
             int save_PluginControl = reference.Reg.PluginControl.Value;
 
-            // Setup data acquisition with ABus test loop and sufficient Ref In sensitivity
-            Setup(reference);
-            Thread.Sleep(500);
-
-            // Reg defaults are being used, which is just fine here
-            m_ref = reference;
-            m_exec = exec;
-            m_progress = 0;
-            m_progressPerIteration = 1;
-
-            // Check that we're connected (ExtRef puts power into OCXO's MUAT locking input)
-            VerifyMuatLevel();
-
-            // Verify that the OCXO DAC indeed tunes fractions off when varied over 15 bits.
-            // try to start the sweep in the middle
-            // will help if we're not too off of the set goal of 20 Mhz  (when our register is at the default of 32767)
-            int quadraticFitRefAdj = VerifyOcxoResponse(4096, 61440);
-            
-
-            exec.ReportStatus("Searching for best RefAdj register setting...");
-            
-            int refAdj = 0;
-            double refDaqError = 0;
-            
-            // Eleven attempts (10 down to 0); an exception is swallowed except on the last
-            // attempt, where it is rethrown.
-            for (int retry = 10; retry >= 0; --retry)
+            try
             {
-                try
+                // Setup data acquisition with ABus test loop and sufficient Ref In sensitivity
+                Setup(reference);
+                Thread.Sleep(500);
+
+                // Reg defaults are being used, which is just fine here
+                m_ref = reference;
+                m_exec = exec;
+                m_progress = 0;
+                m_progressPerIteration = 1;
+
+                // Check that we're connected (ExtRef puts power into OCXO's MUAT locking input)
+                VerifyMuatLevel();
+
+                // Verify that the OCXO DAC indeed tunes fractions off when varied over 15 bits.
+                // try to start the sweep in the middle
+                // will help if we're not too off of the set goal of 20 Mhz  (when our register is at the default of 32767)
+                int quadraticFitRefAdj = VerifyOcxoResponse(4096, 61440);
+            
+
+                exec.ReportStatus("Searching for best RefAdj register setting...");
+            
+                int refAdj = 0;
+                double refDaqError = 0;
+            
+                // Eleven attempts (10 down to 0); an exception is swallowed except on the last
+                // attempt, where it is rethrown.
+                for (int retry = 10; retry >= 0; --retry)
                 {
-                    m_progress = 50;
-                    m_progressPerIteration = 1;  // Progress will span 50..100% depending on # iterations
-                    refAdj = Minimum.Search(refAdjBits, ApogeeFrequencyDifference);
-
-                    refDaqError = ApogeeFrequencyDifference(refAdj);
-                    mLogger.LogAppend(new LoggingEvent(LogLevel.Warning, String.Format("OCXO Align: Search: {0}, QuadFit: {1}", refAdj, quadraticFitRefAdj)));
-
-                    // A result is accepted only when the searched minimum is within 1.0 of zero
-                    // error and within 2500 codes of the quadratic-fit estimate; both are checked
-                    // again after the loop because the loop can end without meeting them.
-                    if (refDaqError <= 1.0 && Math.Abs(quadraticFitRefAdj - refAdj) <= 2500)
+                    try
                     {
-                        break;
+                        m_progress = 50;
+                        m_progressPerIteration = 1;  // Progress will span 50..100% depending on # iterations
+                        refAdj = Minimum.Search(refAdjBits, ApogeeFrequencyDifference);
+
+                        refDaqError = ApogeeFrequencyDifference(refAdj);
+                        mLogger.LogAppend(new LoggingEvent(LogLevel.Warning, String.Format("OCXO Align: Search: {0}, QuadFit: {1}", refAdj, quadraticFitRefAdj)));
+
+                        // A result is accepted only when the searched minimum is within 1.0 of zero
+                        // error and within 2500 codes of the quadratic-fit estimate; both are checked
+                        // again after the loop because the loop can end without meeting them.
+                        if (refDaqError <= 1.0 && Math.Abs(quadraticFitRefAdj - refAdj) <= 2500)
+                        {
+                            break;
+                        }
                     }
+                    catch
+                    {
+                        if (retry == 0)
+                        {
+                            throw;
+                        }
+                    }
+                    exec.ReportStatus("Retry search for best RefAdj register setting...");
                 }
-                catch
+
+                if (refDaqError > 1.0)
                 {
-                    if (retry == 0)
-                    {
-                        throw;
-                    }
+                    throw new Exception(String.Format("OCXO Alignment failed. Frequency error at refAcj={0} too large ({1:g} > {2}).", refAdj, refDaqError, 1.0));
                 }
-                exec.ReportStatus("Retry search for best RefAdj register setting...");
-            }
 
-            if (refDaqError > 1.0)
+                if (Math.Abs(quadraticFitRefAdj - refAdj) > 2500)
+                {
+                    throw new Exception(String.Format("OCXO Alignment failed. Search ({0}) and Fit ({1}) are too different ({2} > {3}).", refAdj, quadraticFitRefAdj, Math.Abs(quadraticFitRefAdj - refAdj), 2500));
+                }
+
+                if (!exec.CancellationPending)
+                {
+                    // DAC searching is stopped when cal is committed
+                    m_refAdj = refAdj;
+                    m_exec.ReportAlignmentResults(new object[] { refAdj });
+                    base.Version = 0;
+                    base.DataSource = CalDataSources.FactoryDefaultCal;
+                    base.TimeStamp = DateTime.Now;
+
+                    reference.Reg.Control.Write(2);  // Restop ABus feed 
+                    exec.ReportStatus("Finished. Calibrated RefAdj register setting is 0x" + String.Format("{0:X4}", m_refAdj) + ".");
+                }
+                else
+                {
+                    eventArgs.Status = AlignDoneStatusEnum.Canceled;
+                    exec.ReportStatus("Alignment canceled.");
+                }
+            }
+            finally
             {
-                throw new Exception(String.Format("OCXO Alignment failed. Frequency error at refAcj={0} too large ({1:g} > {2}).", refAdj, refDaqError, 1.0));
+                // Set ref adj to cal value, ignore m_exec operations
+                reference.Reg.RefAdj.Write(m_refAdj);
+
+                // Restore -- ignore m_exec operations
+                reference.Reg.PluginControl.Write(save_PluginControl);
+                reference.ABus.Reset();
             }
-
-            if (Math.Abs(quadraticFitRefAdj - refAdj) > 2500)
-            {
-                throw new Exception(String.Format("OCXO Alignment failed. Search ({0}) and Fit ({1}) are too different ({2} > {3}).", refAdj, quadraticFitRefAdj, Math.Abs(quadraticFitRefAdj - refAdj), 2500));
-            }
-
-            if (!exec.CancellationPending)
-            {
-                // DAC searching is stopped when cal is committed
-                m_refAdj = refAdj;
-                m_exec.ReportAlignmentResults(new object[] { refAdj });
-                base.Version = 0;
-                base.DataSource = CalDataSources.FactoryDefaultCal;
-                base.TimeStamp = DateTime.Now;
-
-                reference.Reg.Control.Write(2);  // Restop ABus feed 
-                exec.ReportStatus("Finished. Calibrated RefAdj register setting is 0x" + String.Format("{0:X4}", m_refAdj) + ".");
-            }
-            else
-            {
-                eventArgs.Status = AlignDoneStatusEnum.Canceled;
-                exec.ReportStatus("Alignment canceled.");
-            }
-
-            // Set ref adj to cal value, ignore m_exec operations
-            reference.Reg.RefAdj.Write(m_refAdj);
-
-            // Restore -- ignore m_exec operations
-            reference.Reg.PluginControl.Write(save_PluginControl);
-            reference.ABus.Reset();
 
             exec.ReportProgress(100);
         }

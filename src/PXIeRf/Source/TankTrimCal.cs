@@ -131,86 +131,91 @@ namespace Agilent.PXIeRf.Source
             mLogger.LogAppend(new LoggingEvent(LogLevel.Debug, String.Format("MUAT Tank Trim Alignment for Plugin {0}", refMod.GetBoard(CoreBoardIndex.Reference).BoardInfo.SerialNumber)));
 
             // The original PluginControl value is saved, because Setup overwrites it, and it is
-            // restored at the end on both the success and the cancel paths.
+            // restored at the end on the success, the cancel and the failure paths.
             int reg = refMod.Reg.PluginControl.Value;
 
-            Setup(refMod);
-
-            if (!refMod.ExtRefPresent)
+            try
             {
-                throw new Exception("Missing external reference at Reference module 'Ref In'.");
-            }
-            refMod.SetExternalReference(true, 1e7);
-            Thread.Sleep(500);
+                Setup(refMod);
 
-            m_ref = refMod;
-            m_exec = exec;
-
-            const int defaultSearchStart = 32;
-            const int defaultSearchStop = 160;
-            const int defaultSearchStep = 1;
-            int searchStart = defaultSearchStart;
-            int searchStop = defaultSearchStop;
-            int searchStep = defaultSearchStep;
-
-            m_progress = 0.0;
-            m_progressMax = 50.0;
-            int tankTrimMaximum = DetermineFitRange(ref searchStart, ref searchStop, ref searchStep);
-
-            if (!exec.CancellationPending)
-            {
-                exec.ReportStatus("Searching for the best Tank Trim register setting...");
-                m_progress = 50.0;
-                m_progressMax = 99.0;
-                // Progress from 50 to 99 is spread over the fine sweep. For example, 32–160 at
-                // step 1 gives 49/128 per measurement.
-                m_progressPerIteration = 49.0 * searchStep / (searchStop - searchStart);
-
-                // The options are cast to the nested AlignmentOptions type, so they must be that
-                // type when not null. Null options turn plotting off.
-                m_plot = options != null && !((AlignmentOptions)options).SuppressGraphics;
-
-                tankTrimMaximum = MaximumOfQuadFit(searchStart, searchStop, searchStep);
-
-                double Mlevel = 0.0;
-                // The peak level is retried up to 5 times, resetting the external reference
-                // between attempts. A level still below 1.0 after that fails the alignment.
-                for (int numApogeeIterations = 1; numApogeeIterations <= 5; numApogeeIterations++)
+                if (!refMod.ExtRefPresent)
                 {
-                    Mlevel = ApogeeOutputVoltage(tankTrimMaximum);
-                    if (Mlevel >= 1.0)
-                        break;
-                    m_ref.SetExternalReference(m_ref.UsingExtRef, 1e7);
-                    Thread.Sleep(100);
+                    throw new Exception("Missing external reference at Reference module 'Ref In'.");
                 }
-                if (Mlevel < 1.0)
+                refMod.SetExternalReference(true, 1e7);
+                Thread.Sleep(500);
+
+                m_ref = refMod;
+                m_exec = exec;
+
+                const int defaultSearchStart = 32;
+                const int defaultSearchStop = 160;
+                const int defaultSearchStep = 1;
+                int searchStart = defaultSearchStart;
+                int searchStop = defaultSearchStop;
+                int searchStep = defaultSearchStep;
+
+                m_progress = 0.0;
+                m_progressMax = 50.0;
+                int tankTrimMaximum = DetermineFitRange(ref searchStart, ref searchStop, ref searchStep);
+
+                if (!exec.CancellationPending)
                 {
-                    // Alignment will fail.
-                    throw new Exception(string.Format("MUAT Tank Trim Align failed -- MUAT level {0:f3} too low (<{1:f3}) at DAC {2}", Mlevel, 1.0, tankTrimMaximum));
+                    exec.ReportStatus("Searching for the best Tank Trim register setting...");
+                    m_progress = 50.0;
+                    m_progressMax = 99.0;
+                    // Progress from 50 to 99 is spread over the fine sweep. For example, 32–160 at
+                    // step 1 gives 49/128 per measurement.
+                    m_progressPerIteration = 49.0 * searchStep / (searchStop - searchStart);
+
+                    // The options are cast to the nested AlignmentOptions type, so they must be that
+                    // type when not null. Null options turn plotting off.
+                    m_plot = options != null && !((AlignmentOptions)options).SuppressGraphics;
+
+                    tankTrimMaximum = MaximumOfQuadFit(searchStart, searchStop, searchStep);
+
+                    double Mlevel = 0.0;
+                    // The peak level is retried up to 5 times, resetting the external reference
+                    // between attempts. A level still below 1.0 after that fails the alignment.
+                    for (int numApogeeIterations = 1; numApogeeIterations <= 5; numApogeeIterations++)
+                    {
+                        Mlevel = ApogeeOutputVoltage(tankTrimMaximum);
+                        if (Mlevel >= 1.0)
+                            break;
+                        m_ref.SetExternalReference(m_ref.UsingExtRef, 1e7);
+                        Thread.Sleep(100);
+                    }
+                    if (Mlevel < 1.0)
+                    {
+                        // Alignment will fail.
+                        throw new Exception(string.Format("MUAT Tank Trim Align failed -- MUAT level {0:f3} too low (<{1:f3}) at DAC {2}", Mlevel, 1.0, tankTrimMaximum));
+                    }
+                }
+
+                if (!exec.CancellationPending)
+                {
+                    m_tankTrim = tankTrimMaximum;
+                    Version = 0;
+                    DataSource = CalDataSources.Measurement;
+                    TimeStamp = System.DateTime.Now;
+                    // The register is written only on success, not on cancel.
+                    refMod.Reg.Control.Write(2);
+                    exec.ReportStatus("Finished. Calibrated Tank Trim register setting is " + m_tankTrim + " (0x" + string.Format("{0:X2}", m_tankTrim) + ").");
+                }
+                else
+                {
+                    eventArgs.Status = AlignDoneStatusEnum.Cancelled;
+                    exec.ReportStatus("Alignment cancelled.");
                 }
             }
-
-            if (!exec.CancellationPending)
+            finally
             {
-                m_tankTrim = tankTrimMaximum;
-                Version = 0;
-                DataSource = CalDataSources.Measurement;
-                TimeStamp = System.DateTime.Now;
-                // The register is written only on success, not on cancel.
-                refMod.Reg.Control.Write(2);
-                exec.ReportStatus("Finished. Calibrated Tank Trim register setting is " + m_tankTrim + " (0x" + string.Format("{0:X2}", m_tankTrim) + ").");
+                // On cancel or failure, m_tankTrim keeps its previous value, and that value is
+                // written back to the register.
+                refMod.Reg.TankTrim.Write(m_tankTrim);
+                refMod.Reg.PluginControl.Write(reg);
+                refMod.ABus.Reset();
             }
-            else
-            {
-                eventArgs.Status = AlignDoneStatusEnum.Cancelled;
-                exec.ReportStatus("Alignment cancelled.");
-            }
-
-            // On cancel, m_tankTrim keeps its previous value, and that value is written back to
-            // the register.
-            refMod.Reg.TankTrim.Write(m_tankTrim);
-            refMod.Reg.PluginControl.Write(reg);
-            refMod.ABus.Reset();
             exec.ReportProgress(100);
         }
 
