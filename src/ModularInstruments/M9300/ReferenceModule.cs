@@ -116,7 +116,7 @@ namespace Agilent.ModularInstruments.M9300
                int setting = mDriveBackPlaneReference ? 1 : 0;
 
                Reg.Control.Field(SlugCarrierControlBF.En10MhzBpDrive).Write(setting);
-               Reg.PluginControl.Field(1).Write(setting);
+               Reg.PluginControl.Field(PluginCntrlBF.En10MhzToBP).Write(setting);
 
                // Bumping the transaction ID after the writes tells the background poll in this and
                // any other driver instance to re-read shared settings.
@@ -813,19 +813,19 @@ namespace Agilent.ModularInstruments.M9300
                // is rebuilt from register values instead of being written. OCXO output is enabled
                // when field 17 reads 0, which is inverted compared with the other flags.
                m100MhzBpOutputEnabled = Reg.Control.Field(SlugCarrierControlBF.En100MhzBPOut).Value != 0;
-               m10MhzOutputEnabled = Reg.PluginControl.Field(2u).Value != 0;
-               mOcxoOutputEnabled = Reg.PluginControl.Field(17u).Value == 0;
+               m10MhzOutputEnabled = Reg.PluginControl.Field(PluginCntrlBF.En10MhzToFP).Value != 0;
+               mOcxoOutputEnabled = Reg.PluginControl.Field(PluginCntrlBF.OcxoOutOff).Value == 0;
                mDriveBackPlaneReference = Reg.Control.Field(SlugCarrierControlBF.En10MhzBpDrive).Value != 0;
-               m100MhzOutputsEnabled = (_100MhzOutput)(uint)Reg.PluginControl.Field(9u).Value;
+               m100MhzOutputsEnabled = (_100MhzOutput)(uint)Reg.PluginControl.Field(PluginCntrlBF.En100MhzOutAll).Value;
                // Reference mux value 2 selects the external reference, matching what ConfigurePLL
                // writes.
-               UsingExtRef = Reg.PluginControl.Field(15u).Value == 2;
+               UsingExtRef = Reg.PluginControl.Field(PluginCntrlBF.RefSelect).Value == 2;
                if (UsingExtRef)
                {
                   // Reconstructs the frequency from the divider and the 57-bit fractional period.
                   // 1.44115e18 is 2^57 * 10, so f = (n+1) * 1e8 * 2^57 / period. For example, a 10
                   // MHz reference with n = 0 has period 10 * 2^57 and gives 10 MHz back.
-                  RefFrequency = (Reg.PluginControl.Field(13u).Value + 1) * 10.0e6 * (1.4411518807585587e18 / (ulong)Reg.RefPllRefPeriod.Value);
+                  RefFrequency = (Reg.PluginControl.Field(PluginCntrlBF.RefDiv).Value + 1) * 10.0e6 * (1.4411518807585587e18 / (ulong)Reg.RefPllRefPeriod.Value);
                   mExtRefFreq = RefFrequency;
                }
                else
@@ -914,13 +914,11 @@ namespace Agilent.ModularInstruments.M9300
          {
             if (Math.Sign(time) == 1)
             {
-               // The full-scale positive bump is int.MaxValue, and the negative one is
-               // int.MinValue.
-               refTimeBumpValue = (int)(Math.Pow(2.0, 31.0) - 1.0);
+               refTimeBumpValue = int.MaxValue;
             }
             else
             {
-               refTimeBumpValue = (int)-Math.Pow(2.0, 31.0);
+               refTimeBumpValue = int.MinValue;
             }
             Reg.RefTimeBump.Write(refTimeBumpValue);
             // Each pass moves the remaining time 5 ns toward zero, so the loop exits once less
@@ -1000,7 +998,7 @@ namespace Agilent.ModularInstruments.M9300
 
          if (this.PropertyChangePending(PropertyChanged._100MhzOutputs))
          {
-            Reg.PluginControl.Field(9u).Value = (int)m100MhzOutputsEnabled;
+            Reg.PluginControl.Field(PluginCntrlBF.En100MhzOutAll).Value = (int)m100MhzOutputsEnabled;
             this.ClearPropertyChangePending(PropertyChanged._100MhzOutputs);
          }
 
@@ -1008,14 +1006,14 @@ namespace Agilent.ModularInstruments.M9300
          {
             // OCXO enable is written inverted: 0 enables the output and 1 disables it.
             int value = mOcxoOutputEnabled ? 0 : 1;
-            Reg.PluginControl.Field(17u).Value = value;
+            Reg.PluginControl.Field(PluginCntrlBF.OcxoOutOff).Value = value;
             this.ClearPropertyChangePending(PropertyChanged._OcxoOutput);
          }
 
          if (this.PropertyChangePending(PropertyChanged._10MhzOutput))
          {
             int value = m10MhzOutputEnabled ? 1 : 0;
-            Reg.PluginControl.Field(2u).Value = value;
+            Reg.PluginControl.Field(PluginCntrlBF.En10MhzToFP).Value = value;
             this.ClearPropertyChangePending(PropertyChanged._10MhzOutput);
          }
 
@@ -1139,13 +1137,13 @@ namespace Agilent.ModularInstruments.M9300
          Reg.RefAdj.Value = Cal.OcxoCal.Query( );
          Reg.PllGain.Value = Cal.PllGainCal.Query( ).narrowBandPllGain;
          Reg.TankTrim.Value = Cal.TankTrimCal.Query( );
-         Reg.PluginControl.Field( 3 ).Value = 9; // PIN_CFG[3:0] = 0x09 Fixed value that the programming manual says must be set.
-         Reg.PluginControl.Field( 10 ).Value = 0; // [10] OdcVccEn not present = 0
-         Reg.PluginControl.Field( 11 ).Value = 1; // [11] OdcVccExtSel = 1 for internal state control
-         Reg.PluginControl.Field( 14 ).Value = 8; // [14:12] PllBw = 8 for narrow bandwidth mode
-         Reg.PluginControl.Field( 16 ).Value = 1; // [16] Disables MUAT input termination if 1, not present on M9384
-         Reg.PluginControl.Field( 18 ).Value = 1; // [18] Disables MUAT output termination if 1, not present on M9384
-         Reg.PluginControl.Field( 19 ).Value = 1; // [19] Disables MUAT PAD if 1, not present on M9384
+         Reg.PluginControl.Field(PluginCntrlBF.ABusSel).Value = 9; // Fixed value that the programming manual says must be set.
+         Reg.PluginControl.Field(PluginCntrlBF.LedRed).Value = 0;
+         Reg.PluginControl.Field(PluginCntrlBF.LedGreen).Value = 1;
+         Reg.PluginControl.Field(PluginCntrlBF.PllMode).Value = (int)ReferencePllModes.NormalOperation; // narrow bandwidth mode
+         Reg.PluginControl.Field(PluginCntrlBF.PllEnable).Value = 1;
+         Reg.PluginControl.Field(PluginCntrlBF.RefTuneFilt).Value = 1;
+         Reg.PluginControl.Field(PluginCntrlBF.OcxoEnable).Value = 1;
       }
 
       public override void ResetProperties()
@@ -1226,15 +1224,15 @@ namespace Agilent.ModularInstruments.M9300
                   pllNarrowBandGain = ComputePllGainDAC(refPeriodClks, false);
                }
 
-               Reg.PluginControl.Field(15u).Value = refMuxControl;
-               Reg.PluginControl.Field(13u).Value = refCount;
+               Reg.PluginControl.Field(PluginCntrlBF.RefSelect).Value = refMuxControl;
+               Reg.PluginControl.Field(PluginCntrlBF.RefDiv).Value = refCount;
                // The loop first acquires lock in wide bandwidth, written as 4 here, and later
                // narrows to 8.
-               Reg.PluginControl.Field(14u).Value = 4; //Wide Bandwidth
+               Reg.PluginControl.Field(PluginCntrlBF.PllMode).Value = (int)ReferencePllModes.WideBandwidth;
 
                // Plug-in control field 0 is held at 0 during relock and set back to 1 once the
                // loop has finished.
-               Reg.PluginControl.Field(0u).Write(0);
+               Reg.PluginControl.Field(PluginCntrlBF.FreqDetOff).Write(0);
                Reg.RefPllRefPeriod.Write((long)refPllRefPeriodClks);
 
                Reg.PllGain.Write(pllWideBandGain);
@@ -1288,13 +1286,13 @@ namespace Agilent.ModularInstruments.M9300
                // Set the value below that we'll be in after we lock in broadband mode
 
                Reg.PllGain.Write(pllNarrowBandGain);
-               Reg.PluginControl.Field(14u).Write(8);
+               Reg.PluginControl.Field(PluginCntrlBF.PllMode).Write((int)ReferencePllModes.NormalOperation);
 
                do
                {
                   RelockInProgress();
 
-                  Reg.Event.Field(17u).Write(1);
+                  Reg.Event.Field(PluginCarrierEventBF.VcxoUnlocked).Write(1);
 
                   Thread.Sleep(10);
 
@@ -1317,8 +1315,8 @@ namespace Agilent.ModularInstruments.M9300
                      lockVoltages.RemoveAt(0);
                   }
 
-                  LostLock = Reg.Event.Field(17u).Read() == 1;
-                  didBrieflyLoseLock = Reg.Status.Field(6u).Read() == 1;
+                  LostLock = Reg.Event.Field(PluginCarrierEventBF.VcxoUnlocked).Read() == 1;
+                  didBrieflyLoseLock = Reg.Status.Field(PluginCarrierStatusBF.VcxoUnlocked).Read() == 1;
                   if (LostLock || didBrieflyLoseLock)
                      lockTime.Restart();
                   mLogger.LogAppend(new LoggingEvent(LogLevel.Info, string.Format("ConfigurePLL Narrowband: VcxoUnlocked {0}, Locked duration {1} ms, _100MhzMuatTuneVoltDiv3 {2:f3}", didBrieflyLoseLock, lockTime.ElapsedMilliseconds, v[1])));
@@ -1329,7 +1327,7 @@ namespace Agilent.ModularInstruments.M9300
 
                // Mark that we are no longer trying to relock the pll.
 
-               Reg.PluginControl.Field(0u).Write(1);
+               Reg.PluginControl.Field(PluginCntrlBF.FreqDetOff).Write(1);
                double elapsed = watch.Elapsed.TotalSeconds;
 
                // The transaction ID is bumped so that other instances re-read the new PLL

@@ -1252,7 +1252,7 @@ namespace Agilent.ModularInstruments.M9300
                return true;
             }
             // REM: If the unlock status bit is 1 this function should return false.
-            return !(Reg.Status.Field(6u).Read() == 1);
+            return !(Reg.Status.Field(PluginCarrierStatusBF.VcxoUnlocked).Read() == 1);
          }
       }
 
@@ -1263,7 +1263,7 @@ namespace Agilent.ModularInstruments.M9300
       {
          get
          {
-            return (Reg.Status.Field(7u).Read() == 1);
+            return (Reg.Status.Field(PluginCarrierStatusBF.ExtRefPresent).Read() == 1);
          }
       }
 
@@ -1274,7 +1274,7 @@ namespace Agilent.ModularInstruments.M9300
       {
          get
          {
-            bool extRefPresent = Convert.ToBoolean(Reg.Status.Field(7u).Read());
+            bool extRefPresent = Convert.ToBoolean(Reg.Status.Field(PluginCarrierStatusBF.ExtRefPresent).Read());
             // The field name is misleading: it stores the last presence state. It starts as false,
             // so the first read with a reference present reports a change.
             bool didChange = mLastExtRefDisconnectedState != extRefPresent;
@@ -1290,16 +1290,16 @@ namespace Agilent.ModularInstruments.M9300
       public void ReReadRegistersFromHw()
       {
          m100MhzBpOutputEnabled = Reg.Control.Field(SlugCarrierControlBF.En100MhzBPOut).Read() != 0;
-         m10MhzOutputEnabled = Reg.PluginControl.Field(2u).Read() != 0;
-         mOcxoOutputEnabled = Reg.PluginControl.Field(17u).Read() == 0;
+         m10MhzOutputEnabled = Reg.PluginControl.Field(PluginCntrlBF.En10MhzToFP).Read() != 0;
+         mOcxoOutputEnabled = Reg.PluginControl.Field(PluginCntrlBF.OcxoOutOff).Read() == 0;
          mDriveBackPlaneReference = Reg.Control.Field(SlugCarrierControlBF.En10MhzBpDrive).Read() != 0;
-         m100MhzOutputsEnabled = (_100MhzOutput)(uint)Reg.PluginControl.Field(9u).Read();
-         UsingExtRef = Reg.PluginControl.Field(15u).Read() == 2;
+         m100MhzOutputsEnabled = (_100MhzOutput)(uint)Reg.PluginControl.Field(PluginCntrlBF.En100MhzOutAll).Read();
+         UsingExtRef = Reg.PluginControl.Field(PluginCntrlBF.RefSelect).Read() == 2;
          if (UsingExtRef)
          {
             // This uses PllRefPeriod, while Initialize decodes RefPllRefPeriod; both apply f =
             // (n+1) * 1e8 * 2^57 / period. A zero period reads as infinity.
-            RefFrequency = ((Reg.PluginControl.Field(13u).Read()) + 1) * 10.0e6 * (1.4411518807585587e18 / (ulong)Reg.PllRefPeriod.Read());
+            RefFrequency = ((Reg.PluginControl.Field(PluginCntrlBF.RefDiv).Read()) + 1) * 10.0e6 * (1.4411518807585587e18 / (ulong)Reg.PllRefPeriod.Read());
             mExtRefFreq = RefFrequency;
          }
          else

@@ -21,6 +21,7 @@ using Keysight.ModularInstruments.Core.Flash;
 
 using Agilent.ModularInstruments.PXIeRf.Cal;
 using Agilent.ModularInstruments.M9300;
+using Agilent.ModularInstruments.M9300.Registers;
 
 using Agilent.PXIeRf.Common.CalFileSystem;
 using Agilent.PXIeRf;
@@ -802,18 +803,18 @@ namespace Agilent.PXIeRf.Source
             reference.Reg.RefAdj.Write(defaultRefAdjSetting);  // Reset ref adj to default
 
             //  Set ABus Test Loop 
-            reference.Reg.PluginControl.Field(0u).Value = 1;  // Enable input mux
-            reference.Reg.PluginControl.Field(1u).Value = 0;      // 0 - Enable ABus test loop
-            reference.Reg.PluginControl.Field(2u).Value = 0;         // 0 - Select RefAdj gain. Other - Select freq counter s_ni_a12
-            reference.Reg.PluginControl.Field(9u).Value = 0;           // 0 - Full scale Ref In sensitivity
-            reference.Reg.PluginControl.Field(12u).Value = 0;
-            reference.Reg.PluginControl.Field(13u).Value = (int)m_refDiv;     // Ref In Divider n-1
-            reference.Reg.PluginControl.Field(14u).Value = 8;     // Tank Trim Cap Bit4
-            reference.Reg.PluginControl.Field(15u).Value = 2;
-            reference.Reg.PluginControl.Field(16u).Value = 1;
-            reference.Reg.PluginControl.Field(17u).Value = 0;     // Tank Trim Cap, clear bits [0:3]
-            reference.Reg.PluginControl.Field(18u).Value = 0;
-            reference.Reg.PluginControl.Field(19u).Value = 1;  // Bit[19] Ioscs power always enabled.
+            reference.Reg.PluginControl.Field(PluginCntrlBF.FreqDetOff).Value = 1;
+            reference.Reg.PluginControl.Field(PluginCntrlBF.En10MhzToBP).Value = 0;
+            reference.Reg.PluginControl.Field(PluginCntrlBF.En10MhzToFP).Value = 0;
+            reference.Reg.PluginControl.Field(PluginCntrlBF.En100MhzOutAll).Value = 0;
+            reference.Reg.PluginControl.Field(PluginCntrlBF.LedStatus).Value = 0;
+            reference.Reg.PluginControl.Field(PluginCntrlBF.RefDiv).Value = (int)m_refDiv;     // Ref In Divider n-1
+            reference.Reg.PluginControl.Field(PluginCntrlBF.PllMode).Value = (int)ReferencePllModes.NormalOperation;
+            reference.Reg.PluginControl.Field(PluginCntrlBF.RefSelect).Value = 2;
+            reference.Reg.PluginControl.Field(PluginCntrlBF.PllEnable).Value = 1;
+            reference.Reg.PluginControl.Field(PluginCntrlBF.OcxoOutOff).Value = 0;
+            reference.Reg.PluginControl.Field(PluginCntrlBF.RefTuneFilt).Value = 0;
+            reference.Reg.PluginControl.Field(PluginCntrlBF.OcxoEnable).Value = 1;  // Bit[19] Ioscs power always enabled.
 
             // Field values above are staged and take effect only when applied here.
             reference.Reg.PluginControl.Apply(true);

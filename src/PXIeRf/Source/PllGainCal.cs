@@ -71,7 +71,7 @@ namespace Agilent.PXIeRf.Source
         internal PllGainCal()
         {
             Name = "PllGainCal";
-            ID = 2;
+            ID = (int)CalIDs_Reference.PllGainCal;
             Version = 0;
             DataSource = CalDataSources.NotSet;
             TimeStamp = DateTime.Now;

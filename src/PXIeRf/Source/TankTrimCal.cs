@@ -73,7 +73,7 @@ namespace Agilent.PXIeRf.Source
             : base()
         {
             Name = "TankTrimCal";
-            ID = 1;
+            ID = (int)CalIDs_Reference.TankTrimCal;
             Version = 0;
             DataSource = CalDataSources.Manual;
             TimeStamp = System.DateTime.Now;

@@ -23,7 +23,7 @@ namespace Agilent.ModularInstruments.M9300.InternalTest
         /// <param name="instrument">Instrument</param>
         /// <param name="errorLog">Error Log</param>
         public Test(IInstrument instrument, IErrorLog errorLog)
-            : base(instrument, "M9300 Test", errorLog)
+            : base(instrument, NAME, errorLog)
         {
         }
 

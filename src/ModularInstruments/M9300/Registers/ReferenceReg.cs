@@ -63,7 +63,7 @@ namespace Agilent.ModularInstruments.M9300.Registers
         public override void ApplyCarrierRegs(IRegDriver driver, bool bForceApply)
         {
             // Applies only index 0, the Control register, on its own.
-            mModule.RegApply(driver, RegArrayCarrier, 0, 0, bForceApply);
+            mModule.RegApply(driver, RegArrayCarrier, (int)PluginCarrierReg.Control, (int)PluginCarrierReg.Control, bForceApply);
             // Then applies the range RefAdj through TankTrim (10 to 13). Hardwires, Error, the
             // flash and lock registers, and ModuleLock and later are not written from here.
             mModule.RegApply(driver, RegArrayCarrier, (int)PluginCarrierReg.RefAdj, (int)PluginCarrierReg.TankTrim, bForceApply);
