@@ -27,14 +27,14 @@ namespace Agilent.ModularInstruments.M9300
             double nominal;
             // Multiplier applied after scaling; it stays 1 except for the 13.9 V rails, which are
             // halved so the count stays inside the 32768 range.
-            double value = 1;
+            double scale = 1;
 
             switch ((ABusNode_Reference)node)
             {
                 case ABusNode_Reference.P6VReg:
                     nominal = 6.0; break;
                 case ABusNode_Reference.P13_9VReg:
-                    nominal = 13.9; value = 0.5; break;
+                    nominal = 13.9; scale = 0.5; break;
                 case ABusNode_Reference.P5VReg:
                     nominal = 5.0; break;
                 case ABusNode_Reference.N5VReg:
@@ -42,7 +42,7 @@ namespace Agilent.ModularInstruments.M9300
                 case ABusNode_Reference.N6VReg:
                     nominal = -6.0; break;
                 case ABusNode_Reference.N13_9VReg:
-                    nominal = -13.9; value = 0.5; break;
+                    nominal = -13.9; scale = 0.5; break;
                 case ABusNode_Reference.P6VRef:
                     nominal = 6.0; break;
                 case ABusNode_Reference.N6VRef:
@@ -69,12 +69,12 @@ namespace Agilent.ModularInstruments.M9300
                     nominal = 0.95; break;
                 default:
                     // Any node not listed reads as 5 V, which is 16384 counts.
-                    nominal = 5; value = 1.0; break;
+                    nominal = 5; scale = 1.0; break;
             }
 
             // The cast truncates toward zero, so negative rails give negative counts; N5VReg gives
             // -16384.
-            return (int)((32768 * nominal / 10) * value);
+            return (int)((32768 * nominal / 10) * scale);
         }
     }
 }

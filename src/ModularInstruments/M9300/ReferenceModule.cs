@@ -564,7 +564,7 @@ namespace Agilent.ModularInstruments.M9300
       private ThreadWrapper mHwStatePollingThread = null;
 
       private bool mEnableTimeoutException = true;
-      private bool mLastExtRefDisconnectedState;
+      private bool mLastExtRefPresentState;
       /// <summary>
       /// The external reference may be 1 MHz to 110 MHz.
       /// </summary>
@@ -1176,7 +1176,7 @@ namespace Agilent.ModularInstruments.M9300
                RefFrequency = 10e6; //Hz
 
                int refCount = 0;
-               double refPeriodClks = 10.0e6;
+               double dividedRefFrequency = 10.0e6;
                // The fractional period has 57 fraction bits: 2^57 * (100 MHz / 10 MHz) = 10 * 2^57
                // = 0x1400000000000000.
                UInt64 refPllRefPeriodClks = 0x1400000000000000;  // 2^57 * 100 MHz / 10 MHz
@@ -1208,7 +1208,7 @@ namespace Agilent.ModularInstruments.M9300
                   // The divider keeps the divided reference at or below 10 MHz. For example, 25
                   // MHz gives refCount 2 and 8.33 MHz after division, and 10 MHz gives refCount 0.
                   refCount = (int)Math.Ceiling(frequency / 10.0e6) - 1; // Ensure count is at least 1.
-                  refPeriodClks = frequency / (refCount + 1);
+                  dividedRefFrequency = frequency / (refCount + 1);
                   // We use 57 bits for the fractional _part as noted in the reg manual. This lets us round up 
                   // to a fraction whose reciprocal is the reference frequency
                   // (because the smallest fractional steps for up to 57 fraction bits are > 1/refFreq)
@@ -1220,8 +1220,8 @@ namespace Agilent.ModularInstruments.M9300
 
                   // Gains are rescaled from their 10 MHz calibration to the divided reference
                   // frequency.
-                  pllWideBandGain = ComputePllGainDAC(refPeriodClks, true);
-                  pllNarrowBandGain = ComputePllGainDAC(refPeriodClks, false);
+                  pllWideBandGain = ComputePllGainDAC(dividedRefFrequency, true);
+                  pllNarrowBandGain = ComputePllGainDAC(dividedRefFrequency, false);
                }
 
                Reg.PluginControl.Field(PluginCntrlBF.RefSelect).Value = refMuxControl;
@@ -1242,8 +1242,8 @@ namespace Agilent.ModularInstruments.M9300
                // The result is true for slug FPGA versions above 25; only those builds run the
                // lock-verification loops and the timeout. Older builds make one pass through each
                // loop after a fixed 1 s wait.
-               bool shouldSkip2025Check = CommonReg.SlugFpgaVersion.Read() > 25;
-               HiPerfTimer.BusyWait(shouldSkip2025Check ? 0.1 : 1);
+               bool runLockChecks = CommonReg.SlugFpgaVersion.Read() > 25;
+               HiPerfTimer.BusyWait(runLockChecks ? 0.1 : 1);
 
                Stopwatch watch = new Stopwatch();
                Stopwatch lockTime = new Stopwatch();
@@ -1281,7 +1281,7 @@ namespace Agilent.ModularInstruments.M9300
                   if (LostLock || didBrieflyLoseLock || checkExtFreqMeasurements)
                      lockTime.Restart();
                   mLogger.LogAppend(new LoggingEvent(LogLevel.Info, string.Format("ConfigurePLL Wideband: VcxoUnlocked {0}, Locked duration {1} ms, _100MhzMuatTuneVoltDiv3 {2:f3}", didBrieflyLoseLock, lockTime.ElapsedMilliseconds, v[1])));
-               } while (watch.ElapsedMilliseconds <= 2000 && shouldSkip2025Check && (checkExtFreqMeasurements || LostLock || didBrieflyLoseLock || lockTime.ElapsedMilliseconds < 50));
+               } while (watch.ElapsedMilliseconds <= 2000 && runLockChecks && (checkExtFreqMeasurements || LostLock || didBrieflyLoseLock || lockTime.ElapsedMilliseconds < 50));
 
                // Set the value below that we'll be in after we lock in broadband mode
 
@@ -1322,7 +1322,7 @@ namespace Agilent.ModularInstruments.M9300
                   mLogger.LogAppend(new LoggingEvent(LogLevel.Info, string.Format("ConfigurePLL Narrowband: VcxoUnlocked {0}, Locked duration {1} ms, _100MhzMuatTuneVoltDiv3 {2:f3}", didBrieflyLoseLock, lockTime.ElapsedMilliseconds, v[1])));
 
                   // A large delta would indicate its hunting for the right DAC level.
-               } while (watch.ElapsedMilliseconds <= 2000 && shouldSkip2025Check &&
+               } while (watch.ElapsedMilliseconds <= 2000 && runLockChecks &&
                   (checkExtFreqMeasurements || LostLock || didBrieflyLoseLock || lockTime.ElapsedMilliseconds < 50 || lockVoltages.Count < 10 || Math.Abs(lockVoltages[9] - lockVoltages[0]) > 0.05));
 
                // Mark that we are no longer trying to relock the pll.
@@ -1336,7 +1336,7 @@ namespace Agilent.ModularInstruments.M9300
 
                // After a timeout the PLL settings stay written and field 0 is restored before the
                // throw. No exception is thrown during initialization or on older FPGA builds.
-               if (mEnableTimeoutException && shouldSkip2025Check && (checkExtFreqMeasurements || LostLock || didBrieflyLoseLock))
+               if (mEnableTimeoutException && runLockChecks && (checkExtFreqMeasurements || LostLock || didBrieflyLoseLock))
                {
                   throw new TimeoutException(string.Format("Reference PLL could not re-establish lock. Timeout after {0:0.0} seconds.", elapsed));
                }

@@ -1275,10 +1275,10 @@ namespace Agilent.ModularInstruments.M9300
          get
          {
             bool extRefPresent = Convert.ToBoolean(Reg.Status.Field(PluginCarrierStatusBF.ExtRefPresent).Read());
-            // The field name is misleading: it stores the last presence state. It starts as false,
-            // so the first read with a reference present reports a change.
-            bool didChange = mLastExtRefDisconnectedState != extRefPresent;
-            mLastExtRefDisconnectedState = extRefPresent;
+            // The last presence state starts as false, so the first read with a reference present
+            // reports a change.
+            bool didChange = mLastExtRefPresentState != extRefPresent;
+            mLastExtRefPresentState = extRefPresent;
             
             return didChange;
          }

@@ -269,10 +269,10 @@ namespace Agilent.PXIeRf.Source
 
                     // The walk stops at either end of the 8-bit range, or at the first low reading
                     // after at least one good one. Leading low readings do not stop it.
-                    for (int increment2 = mid; increment2 < (1 << tankTrimBits) && increment2 >= 0; increment2 += increment)
+                    for (int dac = mid; dac < (1 << tankTrimBits) && dac >= 0; dac += increment)
                     {
-                        muatOutputLevel[increment2] = ApogeeOutputVoltage(increment2);
-                        if (muatOutputLevel[increment2] >= 0.8)
+                        muatOutputLevel[dac] = ApogeeOutputVoltage(dac);
+                        if (muatOutputLevel[dac] >= 0.8)
                         {
                             foundTankTrim++;
                         }
