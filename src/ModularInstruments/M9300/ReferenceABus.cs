@@ -69,10 +69,9 @@ namespace Agilent.ModularInstruments.M9300
                 return;
             }
 
-            int lockStatus;
             // Waits up to LOCK_TIMEOUT_MILLIS (5 s); on timeout it throws rather than capturing
             // without the lock.
-            if (!mSharedReferenceModule.WaitForModuleResourceLock(LOCK_TIMEOUT_MILLIS, out lockStatus))
+            if (!mSharedReferenceModule.WaitForModuleResourceLock(LOCK_TIMEOUT_MILLIS, out _))
             {
                 throw new ResourceLockingException(string.Format("Failed to acquire reference lock.  InstanceId = {0}, Lock={1}", mSharedReferenceModule.GetInstanceId, mSharedReferenceModule.ModuleResourceLock));
             }
@@ -134,8 +133,7 @@ namespace Agilent.ModularInstruments.M9300
                 return base.ReadABusNode(averages, out units);
             }
 
-            int lockStatus;
-            if (!mSharedReferenceModule.WaitForModuleResourceLock(LOCK_TIMEOUT_MILLIS, out lockStatus))
+            if (!mSharedReferenceModule.WaitForModuleResourceLock(LOCK_TIMEOUT_MILLIS, out _))
             {
                 throw new ResourceLockingException(string.Format("Failed to acquire reference lock.  InstanceId = {0}, Lock={1}", mSharedReferenceModule.GetInstanceId, mSharedReferenceModule.ModuleResourceLock));
             }
@@ -160,8 +158,7 @@ namespace Agilent.ModularInstruments.M9300
                 return base.ReadABusNode(adcSamplePeriod, averages, samples, out min, out max, out units);
             }
 
-            int lockStatus;
-            if (!mSharedReferenceModule.WaitForModuleResourceLock(LOCK_TIMEOUT_MILLIS, out lockStatus))
+            if (!mSharedReferenceModule.WaitForModuleResourceLock(LOCK_TIMEOUT_MILLIS, out _))
             {
                 throw new ResourceLockingException(string.Format("Failed to acquire reference lock.  InstanceId = {0}, Lock={1}", mSharedReferenceModule.GetInstanceId, mSharedReferenceModule.ModuleResourceLock));
             }

@@ -816,7 +816,7 @@ namespace Agilent.ModularInstruments.M9300
                m10MhzOutputEnabled = Reg.PluginControl.Field(PluginCntrlBF.En10MhzToFP).Value != 0;
                mOcxoOutputEnabled = Reg.PluginControl.Field(PluginCntrlBF.OcxoOutOff).Value == 0;
                mDriveBackPlaneReference = Reg.Control.Field(SlugCarrierControlBF.En10MhzBpDrive).Value != 0;
-               m100MhzOutputsEnabled = (_100MhzOutput)(uint)Reg.PluginControl.Field(PluginCntrlBF.En100MhzOutAll).Value;
+               m100MhzOutputsEnabled = (_100MhzOutput)Reg.PluginControl.Field(PluginCntrlBF.En100MhzOutAll).Value;
                // Reference mux value 2 selects the external reference, matching what ConfigurePLL
                // writes.
                UsingExtRef = Reg.PluginControl.Field(PluginCntrlBF.RefSelect).Value == 2;
@@ -1005,22 +1005,19 @@ namespace Agilent.ModularInstruments.M9300
          if (this.PropertyChangePending(PropertyChanged._OcxoOutput))
          {
             // OCXO enable is written inverted: 0 enables the output and 1 disables it.
-            int value = mOcxoOutputEnabled ? 0 : 1;
-            Reg.PluginControl.Field(PluginCntrlBF.OcxoOutOff).Value = value;
+            Reg.PluginControl.Field(PluginCntrlBF.OcxoOutOff).Value = mOcxoOutputEnabled ? 0 : 1;
             this.ClearPropertyChangePending(PropertyChanged._OcxoOutput);
          }
 
          if (this.PropertyChangePending(PropertyChanged._10MhzOutput))
          {
-            int value = m10MhzOutputEnabled ? 1 : 0;
-            Reg.PluginControl.Field(PluginCntrlBF.En10MhzToFP).Value = value;
+            Reg.PluginControl.Field(PluginCntrlBF.En10MhzToFP).Value = m10MhzOutputEnabled ? 1 : 0;
             this.ClearPropertyChangePending(PropertyChanged._10MhzOutput);
          }
 
          if (this.PropertyChangePending(PropertyChanged._100MhzBpOutput))
          {
-            int value = m100MhzBpOutputEnabled ? 1 : 0;
-            Reg.Control.Field(SlugCarrierControlBF.En100MhzBPOut).Value = value;
+            Reg.Control.Field(SlugCarrierControlBF.En100MhzBPOut).Value = m100MhzBpOutputEnabled ? 1 : 0;
             this.ClearPropertyChangePending(PropertyChanged._100MhzBpOutput);
          }
          this.SoftwareTriggerIfPropertySet((DebugTrigger)DebugTriggerX.AfterUpdateRegValues);

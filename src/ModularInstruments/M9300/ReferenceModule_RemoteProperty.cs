@@ -1293,7 +1293,7 @@ namespace Agilent.ModularInstruments.M9300
          m10MhzOutputEnabled = Reg.PluginControl.Field(PluginCntrlBF.En10MhzToFP).Read() != 0;
          mOcxoOutputEnabled = Reg.PluginControl.Field(PluginCntrlBF.OcxoOutOff).Read() == 0;
          mDriveBackPlaneReference = Reg.Control.Field(SlugCarrierControlBF.En10MhzBpDrive).Read() != 0;
-         m100MhzOutputsEnabled = (_100MhzOutput)(uint)Reg.PluginControl.Field(PluginCntrlBF.En100MhzOutAll).Read();
+         m100MhzOutputsEnabled = (_100MhzOutput)Reg.PluginControl.Field(PluginCntrlBF.En100MhzOutAll).Read();
          UsingExtRef = Reg.PluginControl.Field(PluginCntrlBF.RefSelect).Read() == 2;
          if (UsingExtRef)
          {

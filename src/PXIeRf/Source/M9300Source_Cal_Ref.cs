@@ -675,7 +675,7 @@ namespace Agilent.PXIeRf.Source
             for (int i = 0; i < 10; i++)
             {
                 double[] fg = m_ref.ABus.ReadABusNode(ABusNode_Reference._100MhzMuatOutputLvl,
-                    samplePeriod, averagesPerSample, numberOfSamples, out var _v1, out var _v2, out var _s);
+                    samplePeriod, averagesPerSample, numberOfSamples, out _, out _, out _);
                 // Only the last sample of the capture is taken as the level.
                 level = fg[numberOfSamples - 1];
                 mLogger.LogAppend(new LoggingEvent(LogLevel.Warning, String.Format("VerifyMuatLevel() MUAT Tank Trim DAC: {0:f3} V at DAC {1}", level, m_ref.Reg.TankTrim.Read())));
@@ -690,8 +690,7 @@ namespace Agilent.PXIeRf.Source
 
                 if (level < MIN_MUAT_LEVEL)
                 {
-                    var extref = m_ref.UsingExtRef;
-                    m_ref.SetExternalReference(extref, (double)10E6);
+                    m_ref.SetExternalReference(m_ref.UsingExtRef, 10E6);
                 }
                 Thread.Sleep(100);
             }
@@ -757,8 +756,7 @@ namespace Agilent.PXIeRf.Source
                 }
 
                 // Try again
-                var extref = m_ref.UsingExtRef;
-                m_ref.SetExternalReference(extref, (double)10E6);
+                m_ref.SetExternalReference(m_ref.UsingExtRef, 10E6);
                 Thread.Sleep(100);
             }
             
@@ -843,9 +841,8 @@ namespace Agilent.PXIeRf.Source
                 for (int retry = 10; diff < 0.0 && 0 < retry--; /* loop thru code again until freq diff measured */)
                 {
                     double min = 0.0, max = 0.0;
-                    string hint = "";
                     double[] t = m_ref.ABus.ReadABusNode(ABusNode_Reference.FPGA_to_ABus,
-                         samplePeriod, averagesPerSample, numberOfSamples, out min, out max, out hint);
+                         samplePeriod, averagesPerSample, numberOfSamples, out min, out max, out _);
                     // 80E-6 is the sample spacing in seconds handed to the phase fit, so the
                     // linear coefficient comes out in radians per second before the 2*pi division.
                     diff = ph.FrequencyOffset(t, 80E-6);

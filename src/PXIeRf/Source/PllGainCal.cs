@@ -325,17 +325,14 @@ namespace Agilent.PXIeRf.Source
                 setting |= 0x100 | 0x200 | 0x800;
                 m_ref.Reg.PluginControl.Write((Int32)setting);
 
-                Double Ts;
-                Double Fs;
-                String slot;
                 // Index 9 is the last of the voltageNumberOfSamples (10) returned samples.
                 result = m_ref.ABus.ReadABusNode(ABusNode_Reference._100MhzMuatTuneVoltDiv3,
-                                                    (UInt16)PllGainCal.samplePeriod,
-                                                    (UInt16)PllGainCal.voltageAveragesPerSample,
-                                                    (UInt16)PllGainCal.voltageNumberOfSamples,
-                                                    out Ts,
-                                                    out Fs,
-                                                    out slot)[9];
+                                                    PllGainCal.samplePeriod,
+                                                    PllGainCal.voltageAveragesPerSample,
+                                                    PllGainCal.voltageNumberOfSamples,
+                                                    out _,
+                                                    out _,
+                                                    out _)[9];
             }
 
             return result;
@@ -357,16 +354,13 @@ namespace Agilent.PXIeRf.Source
                 // attempts have been made.
                 while ((result < 0.0f) && (--limit >= 0))
                 {
-                    Double Ts;
-                    Double Fs;
-                    String slot;
                     Double[] raw = m_ref.ABus.ReadABusNode(ABusNode_Reference.FPGA_to_ABus,
-                                                            (UInt16)PllGainCal.samplePeriod,
-                                                            (UInt16)PllGainCal.frequencyAveragesPerSample,
-                                                            (UInt16)PllGainCal.frequencyNumberOfSamples,
-                                                            out Ts,
-                                                            out Fs,
-                                                            out slot);
+                                                            PllGainCal.samplePeriod,
+                                                            PllGainCal.frequencyAveragesPerSample,
+                                                            PllGainCal.frequencyNumberOfSamples,
+                                                            out _,
+                                                            out _,
+                                                            out _);
                     result = phase.FrequencyOffset(raw, 0.8E-4);
                 }
             }

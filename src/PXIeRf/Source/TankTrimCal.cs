@@ -447,10 +447,7 @@ namespace Agilent.PXIeRf.Source
             reference.Reg.ABusCntrl.Write(0x90009);
             reference.Reg.TankTrim.Write(defaultTankTrimSetting);
 
-            uint settingTemp = 0x1300005D;
-            settingTemp |= 0x800;
-
-            reference.Reg.PluginControl.Write((int)settingTemp);
+            reference.Reg.PluginControl.Write(0x1300005D | 0x800);
         }
 
         private double ApogeeOutputVoltage(int dacSetting)
@@ -467,10 +464,7 @@ namespace Agilent.PXIeRf.Source
             {
                 m_ref.Reg.TankTrim.Write(dacSetting);
 
-                double unused1;
-                double unused2;
-                string unused3;
-                muatLevel = m_ref.ABus.ReadABusNode(ABusNode_Reference._100MhzMuatOutputLvl, samplePeriod, averagesPerSample, numberOfSamples, out unused1, out unused2, out unused3)[9];
+                muatLevel = m_ref.ABus.ReadABusNode(ABusNode_Reference._100MhzMuatOutputLvl, samplePeriod, averagesPerSample, numberOfSamples, out _, out _, out _)[9];
 
                 mLogger.LogAppend(new LoggingEvent(LogLevel.Debug, String.Format("MUAT DAC (vs. level): {0}, {1:f3}", dacSetting, muatLevel)));
                 if (muatLevel >= 1.0)

@@ -81,11 +81,10 @@ namespace Agilent.ModularInstruments.M9300.InternalTest
 
             try
             {
-                Agilent.PXIeRf.Source.ReferenceCal refCal = mReference.Cal;
                 bool validData = false;
                 // The loop stops at the first model that still uses default data. An empty
                 // collection leaves validData false, so it counts as invalid.
-                foreach (Agilent.ModularInstruments.PXIeRf.Cal.BaseCal calModel in refCal)
+                foreach (Agilent.ModularInstruments.PXIeRf.Cal.BaseCal calModel in mReference.Cal)
                 {
                     validData = (calModel.DataSource != Agilent.ModularInstruments.PXIeRf.Cal.CalDataSources.Default);
                     if (!validData)
