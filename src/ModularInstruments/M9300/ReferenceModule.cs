@@ -89,7 +89,7 @@ namespace Agilent.ModularInstruments.M9300
       /// Pushes the back-plane drive flag straight to hardware instead of going through the
       /// pending-property path, so it takes effect even when apply mode is not Auto.
       /// </summary>
-      private void SetDriveBackPanelReference()
+      private void SetDriveBackPlaneReference()
       {
          int lockHandle;
 
@@ -139,7 +139,7 @@ namespace Agilent.ModularInstruments.M9300
       {
          int lockHandle;
 
-         // Same spin-until-locked pattern as SetDriveBackPanelReference, with 1 ms busy waits
+         // Same spin-until-locked pattern as SetDriveBackPlaneReference, with 1 ms busy waits
          // between tries.
          do
          {
@@ -859,10 +859,10 @@ namespace Agilent.ModularInstruments.M9300
          }
          set
          {
-            // The field is set first because SetDriveBackPanelReference reads it to decide what to
+            // The field is set first because SetDriveBackPlaneReference reads it to decide what to
             // write.
             mDriveBackPlaneReference = value;
-            SetDriveBackPanelReference();
+            SetDriveBackPlaneReference();
          }
       }
 

@@ -170,7 +170,7 @@ namespace Agilent.PXIeRf.Source
             Setup(reference);
             Thread.Sleep(500);
 
-            Double[] narrownessFactor = new Double[63];
+            Double[] frequencyOffsets = new Double[63];
             Double[] ctrlVoltage = new Double[63];
 
             m_progress = 0;
@@ -183,7 +183,7 @@ namespace Agilent.PXIeRf.Source
                 // below 4096.
                 Int32 regSetting = 64 + (i * 64);
                 ctrlVoltage[i] = TuningVoltage(regSetting);
-                narrownessFactor[i] = FrequencyOffset(regSetting);
+                frequencyOffsets[i] = FrequencyOffset(regSetting);
                 ++m_progress;
 
                 exec.ReportProgress(m_progress);
@@ -201,22 +201,22 @@ namespace Agilent.PXIeRf.Source
                 // Trims both arrays to the same index range so the voltage and frequency samples
                 // stay paired for the fit.
                 Array.ConstrainedCopy(ctrlVoltage, minIndex, ctrlVoltage, 0, subCnt);
-                Array.ConstrainedCopy(narrownessFactor, minIndex, narrownessFactor, 0, subCnt);
+                Array.ConstrainedCopy(frequencyOffsets, minIndex, frequencyOffsets, 0, subCnt);
                 Array.Resize(ref ctrlVoltage, subCnt);
-                Array.Resize(ref narrownessFactor, subCnt);
+                Array.Resize(ref frequencyOffsets, subCnt);
             }
             // FrequencyOffset returns only a magnitude, so the points on one side of the minimum
             // are negated to make the curve a single line through zero before the fit.
-            Reflect(ref narrownessFactor);
+            Reflect(ref frequencyOffsets);
 
-            Double[] kv = Kv(ctrlVoltage, narrownessFactor);
+            Double[] kv = Kv(ctrlVoltage, frequencyOffsets);
 
             if ((options != null) && !((AlignmentOptions)options).SuppressGraphics && (exec.GraphBox != null))
             {
-                Plot(exec, ctrlVoltage, narrownessFactor, kv);
+                Plot(exec, ctrlVoltage, frequencyOffsets, kv);
             }
 
-            exec.ReportAlignmentResults(new object[] { ctrlVoltage, narrownessFactor, kv });
+            exec.ReportAlignmentResults(new object[] { ctrlVoltage, frequencyOffsets, kv });
 
             // Both bandwidths scale with the fitted slope kv[1], not the intercept kv[0]; if the
             // fit could not run, kv[1] stays 0, q15Hz and q1200Hz become infinite and both

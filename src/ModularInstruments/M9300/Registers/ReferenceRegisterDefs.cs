@@ -256,7 +256,7 @@ namespace Agilent.ModularInstruments.M9300.Registers
             new BitFieldDef((int)PluginReg.SlugCntrl, (int)PluginCntrlBF.OcxoEnable, 31),
 
             //// RegIndex 16
-            new BitFieldDef(16, (int)PluginAbusControlBF.NA, 31),
+            new BitFieldDef((int)PluginReg.SlugCmd, (int)PluginAbusControlBF.NA, 31),
 
             //// RegIndex 20, Address 1572, "StatusErrMask"
             new BitFieldDef((int)PluginReg.SlugError, (int)PluginStatusBF.RefAmpFault, 0),
